@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using InterestingLevels.Generation;
 using InterestingLevels.Planning;
 using Photon.Pun;
 using UnityEngine;

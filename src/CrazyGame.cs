@@ -139,7 +139,7 @@ namespace InterestingLevels
                     // gets two kinds. The first cell that suits wins, and the return leaves the
                     // lambda.
                     if (!pillarsByCell.TryGetValue(cellInRoom, out var pillar) || Rooms.ContainsKey(pillar)) continue;
-                    if (ThemedRooms.Of(pillar) != ThemedKind.None || pillar.type == Module.Type.Exit ||
+                    if (ThemedRooms.Of(pillar) != LootTheme.None || pillar.type == Module.Type.Extraction ||
                         pillar.type == Module.Type.Passage || Acc.StartRoom?.Invoke(pillar) == true) continue;
 
                     spotsByModule.TryGetValue(pillar, out var spots);
@@ -334,6 +334,14 @@ namespace InterestingLevels
             // Each extra spot adds one to the total and 3 to the budget. For example, 4 extra
             // spots give +4 and +12.
             return (total + extra, value + extra * 3f, $" crazy rooms +{extra}");
+        }
+
+        // The loot asks of the crazy rooms: the same spots that Bonus counts, per size.
+        internal static List<LootAsk> Asks(List<ValuableVolume>[] volumes)
+        {
+            var bySize = new int[LootMath.Sizes];
+            Bonus(bySize, volumes, null, 0, 0f);
+            return bySize.Sum() > 0 ? new List<LootAsk> { new LootAsk("crazy rooms", bySize) } : new List<LootAsk>();
         }
 
         // The valuable (if any) a spot gets to pick from the preset list. Plain rooms keep the

@@ -424,7 +424,7 @@ namespace InterestingLevels
                     var t = new LevelGenerator.Tile { x = x, y = y, active = false };
                     grid[x, y] = t;
                     Planning.CellKind kind = plan.Cells[x, y];
-                    if (kind == Planning.CellKind.None)
+                    if (kind == Planning.CellKind.Empty)
                     {
                         continue;
                     }

@@ -16,7 +16,7 @@ namespace InterestingLevels
     // What this replaces is only the target: each level gets a value budget from the plan, and
     // the picks and the game's remaining checks are untouched. The mod affects spawning and
     // nothing else.
-    internal static class LootBudget
+    internal static partial class LootBudget
     {
         internal static bool On
         {

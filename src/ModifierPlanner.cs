@@ -150,7 +150,7 @@ namespace InterestingLevels
                 }
             // The start cell at row 0 is always at least Start, so distance calculation has a root
             // even if that tile was missing or inactive.
-            if (p.Cells[sx, 0] == CellKind.None) p.Cells[sx, 0] = CellKind.Start;
+            if (p.Cells[sx, 0] == CellKind.Empty) p.Cells[sx, 0] = CellKind.Start;
             p.RecomputeDistances();
             p.Loops = p.CycleRank();
             return p;

@@ -399,7 +399,7 @@ namespace InterestingLevels
                     // A room that already has a theme is skipped, as are dead-end, extraction and
                     // start rooms. This keeps one theme per room.
                     if (!byCell.TryGetValue(cell, out var m) || Rooms.ContainsKey(m)
-                        || m.type == Module.Type.Dead || m.type == Module.Type.Extraction) continue;
+                        || m.type == Module.Type.DeadEnd || m.type == Module.Type.Extraction) continue;
                     if (Acc.StartRoom != null && Acc.StartRoom(m)) continue;
                     // One theme per room, and a room badly built for the theme is left to
                     // another theme (or to plain spawning).

@@ -110,7 +110,7 @@ internal static class Tuning
             // Generic themes are left out, and a theme already listed as a tagged room is not
             // added twice.
             foreach (var kv in ThemedRooms.All)
-                if (kv.Value != LootTheme.Generic && !r.Features.Contains(kv.Value.ToString()))
+                if (kv.Value != LootTheme.None && !r.Features.Contains(kv.Value.ToString()))
                     r.Features.Add(kv.Value.ToString());
             if (plan.Centerpiece.HasValue) r.Features.Add("Centerpiece");
             if (plan.ShortcutCells.Count > 0)

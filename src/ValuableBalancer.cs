@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace InterestingLevels
 {
-    internal static class ValuableBalancer
+    internal static partial class ValuableBalancer
     {
         /// <summary>The game's own spawn code is running right now (see the prefixes that set this);
         /// SpawnValuable calls from anywhere else are never touched.</summary>
@@ -276,6 +276,9 @@ namespace InterestingLevels
             FloorPerRoom = Cfg.MinValuablesPerRoom.Value,
             GoldRushFloorPerRoom = Cfg.GoldRushFloorPerRoom.Value,
             WildcardBonus = Mathf.Clamp(Cfg.WildcardBonus.Value, 1f, 2f),
+            VaultBonus = 6,
+            ScavengerMax = 12,
+            JunkMax = 8,
         };
 
         /// <summary>

@@ -141,7 +141,7 @@ public static class CrazyRooms
                 var c = new Cell(x, y);
                 var kind2 = p.Cells[x, y];
                 if (kind2 != CellKind.Room && kind2 != CellKind.DeadEnd) continue;
-                if (p.Tags[x, y] != RoomTag.Normal) continue;
+                if (p.Tags[x, y] != RoomTag.None) continue;
                 if (p.InCenterpiece(x, y) || p.InShortcut(c) || p.InTheme(c) || taken.Contains(c)) continue;
                 if (p.SpiralHeart.HasValue && p.SpiralHeart.Value.Equals(c)) continue;
                 double depth = p.Depth01(x, y);

@@ -55,7 +55,7 @@ namespace InterestingLevels.Planning
         public int StartDirection;
         public int Rooms, DeadEnds;
         public bool Centerpiece, Shortcut;
-        public readonly System.Collections.Generic.List<System.ValueTuple<string, Exception>> StepFailures = new System.Collections.Generic.List<System.ValueTuple<string, Exception>>();
+        public readonly System.Collections.Generic.List<(string Step, Exception Error)> StepFailures = new System.Collections.Generic.List<(string Step, Exception Error)>();
         public int ThemedRooms;
         public Modifier Modifier2;                      // the wildcard's second modifier
         /// <summary>

@@ -77,33 +77,6 @@ namespace InterestingLevels.Planning
         }
     }
     
-    public enum RoomTag
-    {
-        Normal,
-        Vault,    // industrial/large loot
-        Hidden,   // many small decoys
-        Hazard,   // extra loose obstacles to navigate
-        Quiet,    // less valuable, more breathing room
-    }
-    public enum CellKind
-    {
-        Empty,       // nothing here
-        Room,        // normal explorable cell
-        Start,       // truck cell
-        Extraction,  // dedicated extraction branch
-        DeadEnd,     // dead end spur
-        Special      // hidden/secret reward area
-    }
-    
-    public enum CrazyRoom
-    {
-        None,
-        Nest,
-        Pantry,
-        Domino,
-        JunkNest
-    }
-    
     public sealed class CrazySlot
     {
         public CrazyRoom Kind;

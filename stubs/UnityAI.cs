@@ -1,0 +1,136 @@
+// Stand-in for Unity's navigation: the mesh is the floor areas in the scene (NavFloor); floors of
+// one node are joined, and nodes are joined by the links the game adds between connected rooms.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public float distance;
+        public bool hit;
+    }
+
+    public sealed class NavMeshPath
+    {
+        public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
+        public Vector3[] corners = new Vector3[0];
+    }
+
+    public struct NavMeshTriangulation
+    {
+        public Vector3[] vertices;
+        public int[] indices;
+    }
+
+    /// <summary>One walkable rectangle: half sizes in x and z around its transform, at its height.</summary>
+    public sealed class NavFloor : Component
+    {
+        public float halfX = 2.5f, halfZ = 2.5f;
+        /// <summary>The room (or area) this floor belongs to; links join nodes.</summary>
+        public int node;
+        /// <summary>A closed floor is on the mesh but joined to nothing.</summary>
+        public bool open = true;
+
+        internal Vector3 Closest(Vector3 p)
+        {
+            var c = transform.position;
+            return new Vector3(Mathf.Clamp(p.x, c.x - halfX, c.x + halfX), c.y, Mathf.Clamp(p.z, c.z - halfZ, c.z + halfZ));
+        }
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+        private static readonly HashSet<(int, int)> Links = new HashSet<(int, int)>();
+
+        public static void Link(int a, int b) { Links.Add((a, b)); Links.Add((b, a)); }
+        public static void ClearLinks() => Links.Clear();
+
+        private static NavFloor[] Floors() => Object.FindObjectsByType<NavFloor>(FindObjectsSortMode.None);
+
+        private static NavFloor Nearest(Vector3 p, IEnumerable<NavFloor> floors, out Vector3 at)
+        {
+            NavFloor best = null;
+            at = p;
+            float bestD = float.MaxValue;
+            foreach (var f in floors)
+            {
+                var c = f.Closest(p);
+                var d = (c - p).sqrMagnitude;
+                if (d < bestD) { bestD = d; best = f; at = c; }
+            }
+            return best;
+        }
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = default;
+            var f = Nearest(sourcePosition, Floors(), out var at);
+            if (f == null || (at - sourcePosition).magnitude > maxDistance) return false;
+            hit = new NavMeshHit { position = at, distance = (at - sourcePosition).magnitude, hit = true };
+            return true;
+        }
+
+        /// <summary>A breadth-first walk over the joined floors. When the target can't be reached the path is
+        /// partial and ends at the reachable point closest to it.</summary>
+        public static bool CalculatePath(Vector3 source, Vector3 target, int areaMask, NavMeshPath path)
+        {
+            var floors = Floors();
+            var from = floors.FirstOrDefault(f => (f.Closest(source) - source).sqrMagnitude < 0.01f);
+            var to = floors.FirstOrDefault(f => (f.Closest(target) - target).sqrMagnitude < 0.01f);
+            path.status = NavMeshPathStatus.PathInvalid;
+            path.corners = new Vector3[0];
+            if (from == null || to == null) return false;
+            var prev = new Dictionary<NavFloor, NavFloor> { [from] = null };
+            var queue = new Queue<NavFloor>();
+            queue.Enqueue(from);
+            while (queue.Count > 0)
+            {
+                var f = queue.Dequeue();
+                if (f == to) break;
+                if (!f.open) continue;
+                foreach (var g in floors)
+                    if (g.open && !prev.ContainsKey(g) && (g.node == f.node || Links.Contains((f.node, g.node))))
+                    {
+                        prev[g] = f;
+                        queue.Enqueue(g);
+                    }
+            }
+            var end = to;
+            var last = target;
+            if (!prev.ContainsKey(to))
+            {
+                end = Nearest(target, prev.Keys, out last);
+                path.status = NavMeshPathStatus.PathPartial;
+            }
+            else path.status = NavMeshPathStatus.PathComplete;
+            var corners = new List<Vector3> { last };
+            for (var f = prev[end]; f != null && f != from; f = prev[f]) corners.Add(f.transform.position);
+            corners.Add(source);
+            corners.Reverse();
+            path.corners = corners.ToArray();
+            return true;
+        }
+
+        public static NavMeshTriangulation CalculateTriangulation()
+        {
+            var v = new List<Vector3>();
+            var idx = new List<int>();
+            foreach (var f in Floors())
+            {
+                var c = f.transform.position;
+                int b = v.Count;
+                v.Add(c + new Vector3(-f.halfX, 0, -f.halfZ));
+                v.Add(c + new Vector3(f.halfX, 0, -f.halfZ));
+                v.Add(c + new Vector3(f.halfX, 0, f.halfZ));
+                v.Add(c + new Vector3(-f.halfX, 0, f.halfZ));
+                idx.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
+            }
+            return new NavMeshTriangulation { vertices = v.ToArray(), indices = idx.ToArray() };
+        }
+    }
+}
