@@ -310,7 +310,7 @@ internal static class Tuning
         sb.Append("\"completed\":").Append(r.Completed ? "true" : "false").Append(',');
         sb.Append("\"deaths\":").Append(r.Deaths).Append(',');
         sb.Append("\"seconds\":").Append(Mathf.RoundToInt(seconds)).Append(',');
-        Str(sb, "version", "1.4.3");
+        Str(sb, "version", Plugin.Version);
         sb.Append('}');
         return sb.ToString();
     }

@@ -1,0 +1,51 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace InterestingLevels.Tests;
+
+/// <summary>The plugin loaded once into the test process by the stand-in loader, and the stand-in game
+/// playing levels through it.</summary>
+internal static class World
+{
+    internal static readonly string ConfigDir = Host.NewConfigDir();
+    internal static readonly RunManager Run;
+    private static readonly List<string> Lines = new();
+
+    static World()
+    {
+        Paths.ConfigPath = ConfigDir;
+        ManualLogSource.Written += (_, text) => { lock (Lines) Lines.Add(text); };
+        Chainloader.Load(typeof(Plugin).Assembly);
+        Run = Game.Start(GameData.Load(null), 7);
+    }
+
+    internal static Level Manor => Run.levels[0];
+    internal static Level Station => Run.levels[1];
+
+    /// <summary>Plays one level with the given settings (put back afterwards); returns the plugin's log lines.</summary>
+    internal static List<string> Play(Level level, Action? settings = null)
+    {
+        var saved = Snapshot();
+        Lines.Clear();
+        try
+        {
+            settings?.Invoke();
+            Game.PlayLevel(level);
+        }
+        finally { Restore(saved); }
+        return Lines.ToList();
+    }
+
+    private static Dictionary<System.Reflection.FieldInfo, object> Snapshot()
+        => typeof(Cfg).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+            .Where(f => f.GetValue(null) is BepInEx.Configuration.ConfigEntryBase)
+            .ToDictionary(f => f, f => f.FieldType.GetProperty("Value")!.GetValue(f.GetValue(null))!);
+
+    private static void Restore(Dictionary<System.Reflection.FieldInfo, object> saved)
+    {
+        foreach (var (f, v) in saved) f.FieldType.GetProperty("Value")!.SetValue(f.GetValue(null), v);
+    }
+}
