@@ -122,13 +122,18 @@ namespace UnityEngine.AI
             var idx = new List<int>();
             foreach (var f in Floors())
             {
+                // A 4 x 4 grid of quads per floor.
                 var c = f.transform.position;
                 int b = v.Count;
-                v.Add(c + new Vector3(-f.halfX, 0, -f.halfZ));
-                v.Add(c + new Vector3(f.halfX, 0, -f.halfZ));
-                v.Add(c + new Vector3(f.halfX, 0, f.halfZ));
-                v.Add(c + new Vector3(-f.halfX, 0, f.halfZ));
-                idx.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
+                for (int i = 0; i <= 4; i++)
+                    for (int j = 0; j <= 4; j++)
+                        v.Add(c + new Vector3(-f.halfX + f.halfX * i / 2f, 0, -f.halfZ + f.halfZ * j / 2f));
+                for (int i = 0; i < 4; i++)
+                    for (int j = 0; j < 4; j++)
+                    {
+                        int q = b + i * 5 + j;
+                        idx.AddRange(new[] { q, q + 5, q + 6, q, q + 6, q + 1 });
+                    }
             }
             return new NavMeshTriangulation { vertices = v.ToArray(), indices = idx.ToArray() };
         }

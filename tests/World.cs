@@ -19,6 +19,7 @@ internal static class World
         Paths.ConfigPath = ConfigDir;
         ManualLogSource.Written += (_, text) => { lock (Lines) Lines.Add(text); };
         Chainloader.Load(typeof(Plugin).Assembly);
+        Cfg.FixedSeed.Value = 11;
         Run = Game.Start(GameData.Load(null), 7);
     }
 
@@ -32,6 +33,7 @@ internal static class World
         Lines.Clear();
         try
         {
+            Run.levelsCompleted = 0;
             settings?.Invoke();
             Game.PlayLevel(level);
         }

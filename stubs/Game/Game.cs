@@ -116,10 +116,11 @@ public static class Game
         point.completed = true;
     }
 
-    /// <summary>Back to the main menu with nothing loaded.</summary>
+    /// <summary>Back to the lobby with nothing loaded, for a while.</summary>
     public static void Leave()
     {
         State = Phase.None;
         Scene.Unload();
+        Seconds(45f);
     }
 }

@@ -80,9 +80,9 @@ public class LevelGenerator : MonoBehaviour
     {
         var d = Level.Data;
         int n = RunManager.instance.levelsCompleted;
-        ModuleAmount = Mathf.Min(d.rooms + n, d.width * d.height / 2);
+        ModuleAmount = Mathf.Min(d.rooms + Mathf.Min(n, 4), d.width * d.height / 3);
         DeadEndAmount = d.deadEnds;
-        ExtractionAmount = d.extractions + n / 3;
+        ExtractionAmount = d.extractions + Mathf.Min(n / 3, 1);
         SpecialAmount = d.specials;
         ModuleRarity1 = Mathf.Max(1f, 10f - 2f * n);
         ModuleRarity2 = 3f + n;
@@ -256,7 +256,7 @@ public class ValuableDirector : MonoBehaviour
         var _volumes = new List<ValuableVolume>[7];
         var _valuables = new List<PrefabRef>[7];
         var _maxAmount = new int[7];
-        var _chance = new[] { 100, 100, 90, 70, 50, 50, 40 };
+        var _chance = new[] { 100, 100, 100, 90, 80, 80, 80 };
         for (int s = 0; s < 7; s++)
         {
             _volumes[s] = all.Where(v => (int)v.VolumeType == s).OrderBy(_ => Random.value).ToList();

@@ -1,0 +1,60 @@
+using InterestingLevels.Planning;
+
+namespace InterestingLevels.Tests;
+
+public class MapJobTests
+{
+    [Fact]
+    public void Layout_variety_logs_the_layout_and_its_text_picture()
+    {
+        var log = World.Play(World.Manor, () => Cfg.DebugLogging.Value = true);
+        Assert.Contains(log, l => l.StartsWith("[layout] Level - Manor: ") && l.Contains(" layout, "));
+        Assert.Contains(log, l => l.StartsWith("[layout] map (S start"));
+        Assert.True(MapState.FromLayout);
+    }
+
+    [Fact]
+    public void The_game_layout_stays_when_the_level_is_left_alone_switched_off_or_too_slow()
+    {
+        Assert.Contains("[layout] game layout for this level: level 'Level - Manor' is on the leave-alone list",
+            World.Play(World.Manor, () => Cfg.LevelDenylist.Value = "Other, level - manor"));
+        Assert.Contains(World.Play(World.Manor, () => Cfg.ForceFailure.Value = "SlowLayout"), l => l.Contains("took longer than"));
+        var off = World.Play(World.Manor, () => Cfg.LayoutVariety.Value = false);
+        Assert.DoesNotContain(off, l => l.StartsWith("[layout]"));
+        Assert.False(MapState.FromLayout);
+    }
+
+    [Fact]
+    public void Hazard_rooms_get_the_hardest_tier_the_level_has()
+    {
+        var hazards = new List<LevelGenerator.ModuleSpawn>();
+        for (int i = 0; i < 4 && hazards.Count == 0; i++)
+        {
+            World.Play(World.Manor, () => { Cfg.HazardChance.Value = 1f; Cfg.DepthGradient.Value = 1f; Cfg.Shortcuts.Value = false; });
+            hazards = LevelGenerator.Instance.moduleSpawns.Where(s => MapState.TagAt(s.x, s.y) == RoomTag.Hazard).ToList();
+        }
+        Assert.NotEmpty(hazards);
+        Assert.All(hazards, s => Assert.True(((ModuleData)s.prefab.Data).tier >= 2));
+    }
+
+    [Fact]
+    public void A_centerpiece_is_kept_free_and_the_game_places_its_mega_room_there()
+    {
+        var log = new List<string>();
+        for (int i = 0; i < 4 && !log.Any(l => l.Contains("mega room placed")); i++)
+            log = World.Play(World.Station, () => { Cfg.CenterpieceChance.Value = 1f; Cfg.Shortcuts.Value = false; });
+        var c = MapState.Plan!.Centerpiece!.Value;
+        Assert.Contains(log, l => l.StartsWith("[features]") && l.Contains("mega room placed"));
+        Assert.Equal(Module.Type.Mega, LevelGenerator.Instance.LevelGrid[c.X, c.Y].type);
+    }
+
+    [Fact]
+    public void A_risky_shortcut_has_its_hazard_route_and_detour()
+    {
+        var log = new List<string>();
+        for (int i = 0; i < 4 && !log.Any(l => l.Contains("risky shortcut: ")); i++)
+            log = World.Play(World.Manor, () => Cfg.ShortcutChance.Value = 1f);
+        Assert.NotEmpty(MapState.Plan!.ShortcutCells);
+        Assert.Contains(log, l => l.StartsWith("[features]") && l.Contains("risky shortcut: ") && l.Contains(", detour "));
+    }
+}
