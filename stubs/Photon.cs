@@ -74,13 +74,6 @@ namespace Photon.Pun
             LocalPlayer = localIsClient ? CurrentRoom.Players[1] : CurrentRoom.Players[0];
         }
 
-        public static void LeaveRoom()
-        {
-            CurrentRoom = null;
-            LocalPlayer = new Player { NickName = "Player", ActorNumber = 1 };
-            MasterClient = null;
-        }
-
         public static void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
     }
 

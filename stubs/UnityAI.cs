@@ -10,8 +10,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public sealed class NavMeshPath
@@ -23,7 +21,6 @@ namespace UnityEngine.AI
     public struct NavMeshTriangulation
     {
         public Vector3[] vertices;
-        public int[] indices;
     }
 
     /// <summary>One walkable rectangle: half sizes in x and z around its transform, at its height.</summary>
@@ -71,7 +68,7 @@ namespace UnityEngine.AI
             hit = default;
             var f = Nearest(sourcePosition, Floors(), out var at);
             if (f == null || (at - sourcePosition).magnitude > maxDistance) return false;
-            hit = new NavMeshHit { position = at, distance = (at - sourcePosition).magnitude, hit = true };
+            hit = new NavMeshHit { position = at };
             return true;
         }
 
@@ -119,23 +116,15 @@ namespace UnityEngine.AI
         public static NavMeshTriangulation CalculateTriangulation()
         {
             var v = new List<Vector3>();
-            var idx = new List<int>();
             foreach (var f in Floors())
             {
-                // A 4 x 4 grid of quads per floor.
+                // The corners of a 4 x 4 grid of quads per floor.
                 var c = f.transform.position;
-                int b = v.Count;
                 for (int i = 0; i <= 4; i++)
                     for (int j = 0; j <= 4; j++)
                         v.Add(c + new Vector3(-f.halfX + f.halfX * i / 2f, 0, -f.halfZ + f.halfZ * j / 2f));
-                for (int i = 0; i < 4; i++)
-                    for (int j = 0; j < 4; j++)
-                    {
-                        int q = b + i * 5 + j;
-                        idx.AddRange(new[] { q, q + 5, q + 6, q, q + 6, q + 1 });
-                    }
             }
-            return new NavMeshTriangulation { vertices = v.ToArray(), indices = idx.ToArray() };
+            return new NavMeshTriangulation { vertices = v.ToArray() };
         }
     }
 }

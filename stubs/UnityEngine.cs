@@ -72,7 +72,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         private static readonly List<(MonoBehaviour Owner, Stack<IEnumerator> Stack)> Routines = new List<(MonoBehaviour, Stack<IEnumerator>)>();
-        public static int FrameCount { get; private set; }
 
         internal static void Start(MonoBehaviour owner, IEnumerator routine)
         {
@@ -92,7 +91,6 @@ namespace UnityEngine
             }
             foreach (var mb in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
                 mb.Send("Update");
-            FrameCount++;
             Time.Advance();
         }
 
@@ -364,9 +362,6 @@ namespace UnityEngine
 
         public bool Intersects(Bounds b) =>
             min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-
-        public bool Contains(Vector3 p) =>
-            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 
     public static class Mathf

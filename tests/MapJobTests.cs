@@ -27,12 +27,9 @@ public class MapJobTests
     [Fact]
     public void Hazard_rooms_get_the_hardest_tier_the_level_has()
     {
-        var hazards = new List<LevelGenerator.ModuleSpawn>();
-        for (int i = 0; i < 4 && hazards.Count == 0; i++)
-        {
-            World.Play(World.Manor, () => { Cfg.HazardChance.Value = 1f; Cfg.DepthGradient.Value = 1f; Cfg.Shortcuts.Value = false; });
-            hazards = LevelGenerator.Instance.moduleSpawns.Where(s => MapState.TagAt(s.x, s.y) == RoomTag.Hazard).ToList();
-        }
+        List<LevelGenerator.ModuleSpawn> Hazards() => LevelGenerator.Instance.moduleSpawns.Where(s => MapState.TagAt(s.x, s.y) == RoomTag.Hazard).ToList();
+        World.PlayUntil(World.Manor, _ => Hazards().Count > 0, () => { Cfg.HazardChance.Value = 1f; Cfg.DepthGradient.Value = 1f; Cfg.Shortcuts.Value = false; });
+        var hazards = Hazards();
         Assert.NotEmpty(hazards);
         Assert.All(hazards, s => Assert.True(((ModuleData)s.prefab.Data).tier >= 2));
     }
@@ -40,9 +37,8 @@ public class MapJobTests
     [Fact]
     public void A_centerpiece_is_kept_free_and_the_game_places_its_mega_room_there()
     {
-        var log = new List<string>();
-        for (int i = 0; i < 4 && !log.Any(l => l.Contains("mega room placed")); i++)
-            log = World.Play(World.Station, () => { Cfg.CenterpieceChance.Value = 1f; Cfg.Shortcuts.Value = false; });
+        var log = World.PlayUntil(World.Station, l => l.Any(x => x.Contains("mega room placed")),
+            () => { Cfg.CenterpieceChance.Value = 1f; Cfg.Shortcuts.Value = false; });
         var c = MapState.Plan!.Centerpiece!.Value;
         Assert.Contains(log, l => l.StartsWith("[features]") && l.Contains("mega room placed"));
         Assert.Equal(Module.Type.Mega, LevelGenerator.Instance.LevelGrid[c.X, c.Y].type);
@@ -51,9 +47,7 @@ public class MapJobTests
     [Fact]
     public void A_risky_shortcut_has_its_hazard_route_and_detour()
     {
-        var log = new List<string>();
-        for (int i = 0; i < 4 && !log.Any(l => l.Contains("risky shortcut: ")); i++)
-            log = World.Play(World.Manor, () => Cfg.ShortcutChance.Value = 1f);
+        var log = World.PlayUntil(World.Manor, l => l.Any(x => x.Contains("risky shortcut: ")), () => Cfg.ShortcutChance.Value = 1f);
         Assert.NotEmpty(MapState.Plan!.ShortcutCells);
         Assert.Contains(log, l => l.StartsWith("[features]") && l.Contains("risky shortcut: ") && l.Contains(", detour "));
     }

@@ -26,12 +26,12 @@ public class TwistAndLootTests
         {
             World.Play(World.Manor, () => Cfg.MaxCrazyPerMap.Value = 0);
             log = World.Play(World.Station, () =>
-        {
-            Cfg.EaseIn.Value = false;
-            Cfg.NestChance.Value = 1f;
-            Cfg.EscalatingChance.Value = 1f;
-            Cfg.MaxCrazyPerMap.Value = 2;
-        });
+            {
+                Cfg.EaseIn.Value = false;
+                Cfg.NestChance.Value = 1f;
+                Cfg.EscalatingChance.Value = 1f;
+                Cfg.MaxCrazyPerMap.Value = 2;
+            });
         }
         Assert.Contains(log, l => l.StartsWith("[features]") && l.Contains("Monster Nest at"));
         var next = World.Play(World.Manor, () => { Cfg.EaseIn.Value = false; Cfg.NestChance.Value = 1f; });

@@ -41,6 +41,14 @@ internal static class World
         return Lines.ToList();
     }
 
+    /// <summary>Plays up to four levels, until one shows what a rolled feature should; returns the last log.</summary>
+    internal static List<string> PlayUntil(Level level, Func<List<string>, bool> shown, Action? settings = null)
+    {
+        var log = Play(level, settings);
+        for (int i = 1; i < 4 && !shown(log); i++) log = Play(level, settings);
+        return log;
+    }
+
     private static Dictionary<System.Reflection.FieldInfo, object> Snapshot()
         => typeof(Cfg).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
             .Where(f => f.GetValue(null) is BepInEx.Configuration.ConfigEntryBase)

@@ -28,8 +28,7 @@ public static class Game
             RunManager.instance = go.AddComponent<RunManager>();
         }
         RunManager.instance.levels = data.BuildLevels();
-        var monsters = data.monsters;
-        _monsters = monsters;
+        _monsters = data.monsters;
         State = Phase.Menu;
         Seconds(5f);
         return RunManager.instance;
@@ -113,7 +112,6 @@ public static class Game
             UnityEngine.Object.Destroy(v.gameObject);
         }
         rd.totalHaul += point.haulCurrent;
-        point.completed = true;
     }
 
     /// <summary>Back to the lobby with nothing loaded, for a while.</summary>

@@ -188,8 +188,8 @@ public static class Spawner
         var floors = new List<(GameObject Go, bool Open)>();
         foreach (var c in cells)
         {
-            foreach (var h in d.floors) floors.Add((Floor(go.transform, c, h, true, x + y * w), true));
-            if (d.ledge.HasValue) floors.Add((Floor(go.transform, c, d.ledge.Value, false, x + y * w), false));
+            foreach (var h in d.floors) floors.Add((Floor(go.transform, c, h, true, NodeOf(m, w)), true));
+            if (d.ledge.HasValue) floors.Add((Floor(go.transform, c, d.ledge.Value, false, NodeOf(m, w)), false));
         }
         var open = floors.Where(f => f.Open).ToList();
         for (int i = 0; i < d.volumes.Count; i++) Volume(m, open[i % open.Count].Go, d.volumes[i], i);

@@ -100,7 +100,7 @@ public class LevelGenerator : MonoBehaviour
         while (rooms.Count < ModuleAmount)
         {
             var from = rooms[Random.Range(0, rooms.Count)];
-            var next = Free(from.x, from.y).Where(t => t.y > 0).ToList();
+            var next = Neighbours(from).Where(t => !t.active && t.y > 0).ToList();
             if (next.Count == 0) continue;
             var t = next[Random.Range(0, next.Count)];
             t.active = true;
@@ -123,16 +123,6 @@ public class LevelGenerator : MonoBehaviour
                 if (block.All(t => t.active && t.type == Module.Type.Normal && !t.first)) MegaTiles.Add(new MegaTile { tiles = block });
             }
         yield return null;
-    }
-
-    private IEnumerable<Tile> Free(int x, int y)
-    {
-        foreach (var (dx, dy) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
-        {
-            int nx = x + dx, ny = y + dy;
-            if (nx >= 0 && ny >= 0 && nx < LevelGrid.GetLength(0) && ny < LevelGrid.GetLength(1) && !LevelGrid[nx, ny].active)
-                yield return LevelGrid[nx, ny];
-        }
     }
 
     private void Leaves(Module.Type type, int amount)
@@ -290,7 +280,6 @@ public class ValuableDirector : MonoBehaviour
         var obj = Spawner.Valuable((ValuableData)_valuable.Data, _valuable, true);
         obj.transform.SetPositionAndRotation(_volume.transform.position + Vector3.up * 0.3f, _volume.transform.rotation);
         obj.dollarValueCurrent = Mathf.Round(Random.Range(obj.valuePreset.valueMin, obj.valuePreset.valueMax));
-        obj.dollarValueOriginal = obj.dollarValueCurrent;
         valuableTargetAmount++;
         totalCurrentValue += obj.dollarValueCurrent * 0.001f;
         if (totalCurrentValue > totalMaxValue) totalMaxAmount = valuableTargetAmount;

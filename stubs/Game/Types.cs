@@ -78,13 +78,8 @@ public class ValuableObject : MonoBehaviour
     public DurabilityPreset durabilityPreset;
     public ValuableVolume.Type volumeType;
     public float dollarValueCurrent;
-    public float dollarValueOriginal;
 
-    public void DollarValueSetRPC(float value, PhotonMessageInfo info)
-    {
-        dollarValueCurrent = value;
-        dollarValueOriginal = value;
-    }
+    public void DollarValueSetRPC(float value, PhotonMessageInfo info) => dollarValueCurrent = value;
 }
 
 /// <summary>Marks a valuable that explodes when it breaks.</summary>
@@ -265,20 +260,17 @@ public class RoundDirector : MonoBehaviour
 {
     public static RoundDirector instance;
     public int haulGoal;
-    public int haulGoalMax;
     public List<GameObject> extractionPointList = new();
     public int extractionPoints;
     public int extractionPointsCompleted;
     public bool allExtractionPointsCompleted;
     public int totalHaul;
-    public int currentHaul;
 
     /// <summary>The haul goal: a share of what the level's valuables are worth, set once the round starts.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartRoundLogic()
     {
         float all = FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Sum(v => v.dollarValueCurrent);
-        haulGoalMax = (int)all;
         haulGoal = (int)(all * 0.7f);
         extractionPointList = FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Select(e => e.gameObject).ToList();
         extractionPoints = extractionPointList.Count;
@@ -301,7 +293,6 @@ public class ExtractionPoint : MonoBehaviour
     public bool isShop;
     public int haulGoal;
     public int haulCurrent;
-    public bool completed;
 
     /// <summary>The point switches on: its goal is the level's goal split evenly over the points.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
