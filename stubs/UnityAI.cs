@@ -77,8 +77,11 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 source, Vector3 target, int areaMask, NavMeshPath path)
         {
             var floors = Floors();
-            var from = floors.FirstOrDefault(f => (f.Closest(source) - source).sqrMagnitude < 0.01f);
-            var to = floors.FirstOrDefault(f => (f.Closest(target) - target).sqrMagnitude < 0.01f);
+            // A point within an agent's reach (2 m) of a floor is mapped onto it, as a path query does.
+            var from = Nearest(source, floors, out var s);
+            var to = Nearest(target, floors, out var t);
+            if ((s - source).sqrMagnitude > 4f) from = null;
+            if ((t - target).sqrMagnitude > 4f) to = null;
             path.status = NavMeshPathStatus.PathInvalid;
             path.corners = new Vector3[0];
             if (from == null || to == null) return false;
@@ -98,7 +101,7 @@ namespace UnityEngine.AI
                     }
             }
             var end = to;
-            var last = target;
+            var last = t;
             if (!prev.ContainsKey(to))
             {
                 end = Nearest(target, prev.Keys, out last);
@@ -107,7 +110,7 @@ namespace UnityEngine.AI
             else path.status = NavMeshPathStatus.PathComplete;
             var corners = new List<Vector3> { last };
             for (var f = prev[end]; f != null && f != from; f = prev[f]) corners.Add(f.transform.position);
-            corners.Add(source);
+            corners.Add(s);
             corners.Reverse();
             path.corners = corners.ToArray();
             return true;

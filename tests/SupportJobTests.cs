@@ -1,5 +1,3 @@
-using BepInEx.Logging;
-
 namespace InterestingLevels.Tests;
 
 public class SupportJobTests
@@ -30,15 +28,11 @@ public class SupportJobTests
     public void MapInfo_answers_for_the_level_being_played_and_defaults_without_one()
     {
         string? seen = null;
-        void Probe(string level, string text)
+        World.PlayAndLook(World.Manor, null, () =>
         {
-            if (!text.StartsWith("[level ")) return;
             var start = UnityEngine.Object.FindObjectsByType<Module>(UnityEngine.FindObjectsSortMode.None).First(m => m.StartRoom);
             seen = $"{MapInfo.HasMap} {MapInfo.Shape} {MapInfo.DepthOf(start) < 0.5f} {MapInfo.ModuleAt(start.transform.position) == start} {MapInfo.SpecialRoomOf(start)}";
-        }
-        ManualLogSource.Written += Probe;
-        try { World.Play(World.Manor); }
-        finally { ManualLogSource.Written -= Probe; }
+        });
         Assert.Equal($"True {MapState.Shape} True True None", seen);
         Assert.False(MapInfo.HasMap);
         Assert.Equal("", MapInfo.Shape);

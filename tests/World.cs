@@ -49,6 +49,15 @@ internal static class World
         return log;
     }
 
+    /// <summary>Plays one level and runs look while it stands, when a line starting with at is logged.</summary>
+    internal static List<string> PlayAndLook(Level level, Action? settings, Action look, string at = "[level ")
+    {
+        void Probe(string source, string text) { if (text.StartsWith(at)) look(); }
+        ManualLogSource.Written += Probe;
+        try { return Play(level, settings); }
+        finally { ManualLogSource.Written -= Probe; }
+    }
+
     private static Dictionary<System.Reflection.FieldInfo, object> Snapshot()
         => typeof(Cfg).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
             .Where(f => f.GetValue(null) is BepInEx.Configuration.ConfigEntryBase)
