@@ -4,6 +4,8 @@ namespace InterestingLevels.Tests;
 
 public class MapJobTests
 {
+    public MapJobTests() => World.ForgetHistory();
+
     [Fact]
     public void Layout_variety_logs_the_layout_and_its_text_picture()
     {

@@ -2,6 +2,8 @@ namespace InterestingLevels.Tests;
 
 public class TwistAndLootTests
 {
+    public TwistAndLootTests() => World.ForgetHistory();
+
     private static void OnlyCrowded()
     {
         Cfg.ModifierChance.Value = 1f;

@@ -49,6 +49,10 @@ internal static class World
         return log;
     }
 
+    /// <summary>Starts the session's map history afresh, so rolls don't depend on what earlier tests played.</summary>
+    internal static void ForgetHistory()
+        => typeof(HistoryStore).GetField("_h", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, new Planning.History());
+
     /// <summary>Plays one level and runs look while it stands, when a line starting with at is logged.</summary>
     internal static List<string> PlayAndLook(Level level, Action? settings, Action look, string at = "[level ")
     {
