@@ -46,6 +46,8 @@ public class SupportJobTests
         File.WriteAllText(path, new string('x', 40 * 1024) + "\n");
         World.Play(World.Manor, () => Cfg.TuningLogMaxKB.Value = 32);
         World.Play(World.Station);
+        bool Written() { try { return File.ReadAllText(path).Contains("\"type\":\"Level - Station\""); } catch (IOException) { return false; } }
+        for (int i = 0; i < 100 && !Written(); i++) Thread.Sleep(20);
         Assert.True(File.Exists(Path.Combine(World.ConfigDir, "InterestingLevels.tuning.old.jsonl")));
         Assert.Contains(File.ReadAllLines(path), l => l.Contains("\"type\":\"Level - Manor\"") && l.Contains("\"completed\":true"));
     }

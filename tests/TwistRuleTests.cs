@@ -98,7 +98,7 @@ public class TwistRuleTests
         float jackpot = 0, others = 0;
         int goal = 0;
         var log = new List<string>();
-        for (int i = 0; i < 4 && jackpot == 0; i++)
+        for (int i = 0; i < 6 && !log.Any(l => l.StartsWith("[jackpot] ")); i++)
             log = World.PlayAndLook(World.Manor, () =>
             {
                 Cfg.EaseIn.Value = false;
