@@ -27,7 +27,21 @@ for (int i = 0; i < args.Length; i++)
 
 Paths.ConfigPath = Path.GetFullPath(config);
 if (players > 1 || client) PhotonNetwork.JoinRoom("example", players, client);
-Chainloader.Load(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "InterestingLevels.dll")));
+var plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "InterestingLevels.dll"));
+Chainloader.Load(plugin);
+if (client)
+{
+    // The host is another machine running this mod: once it holds the built level, its copy of the
+    // mod publishes the map digest in the room (MapChecksum.HostLevelDone); here that copy is the same one.
+    var checksum = plugin.GetType("InterestingLevels.MapChecksum");
+    Game.LevelBuilt += () =>
+    {
+        var count = new object[] { 0 };
+        var hash = checksum.GetMethod("Compute", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, count);
+        var key = checksum.GetMethod("LevelKey", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "IL.map", $"{key}|{hash}|{count[0]}" } });
+    };
+}
 var run = Game.Start(GameData.Load(data), seed);
 for (int i = 0; i < levels && run.levels.Count > 0; i++)
     Game.PlayLevel(run.levels[i % run.levels.Count]);

@@ -32,7 +32,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void In_a_room_the_host_publishes_its_map_checksum_and_tallies_the_players()
+    public void In_a_room_the_host_publishes_its_map_checksum_and_tallies_the_players_and_a_client_compares()
     {
         var dir = Host.NewConfigDir();
         Host.Run(dir, "--levels", "0");
@@ -40,5 +40,6 @@ public class SessionTests
         var output = Host.Run(dir, "--levels", "4", "--players", "3");
         Assert.Contains("[checksum] map ", output);
         Assert.Contains("player(s) with the mod matched the host's map; 2 without it", output);
+        Assert.Contains("[checksum] map matches the host's.", Host.Run(dir, "--levels", "1", "--client"));
     }
 }

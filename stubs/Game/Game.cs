@@ -36,6 +36,10 @@ public static class Game
 
     private static List<MonsterData> _monsters = new();
 
+    /// <summary>Raised once a level is built, before the round starts: the moment the other machines in
+    /// the room hold the same level.</summary>
+    public static event Action LevelBuilt;
+
     /// <summary>Plays one level: build, round, extraction points one by one, then leave it.</summary>
     public static LevelGenerator PlayLevel(Level level)
     {
@@ -57,6 +61,7 @@ public static class Game
         lg.StartCoroutine(lg.Generate());
         for (int i = 0; i < 2000 && !lg.Generated; i++) Scene.Frame();
         if (!lg.Generated) throw new InvalidOperationException("the level did not finish generating");
+        LevelBuilt?.Invoke();
         int players = PhotonNetwork.InRoom ? PhotonNetwork.PlayerList.Length : 1;
         for (int p = 0; p < players; p++)
         {
