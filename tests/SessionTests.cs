@@ -9,6 +9,7 @@ public class SessionTests
         var dir = Host.NewConfigDir();
         var first = Host.Run(dir, "--levels", "2");
         Assert.Contains("[history] 0 recent map(s) remembered", first);
+        Assert.Contains("[catalog] prepared in the menu: ", first);
         Assert.Contains("[catalog] skipping valuable 'Valuable Giant Totem' (relics)", first);
         Assert.Contains("[valuables] 1 broken valuable entry left out", first);
         Assert.Contains("Valuable Space Gem", File.ReadAllText(Path.Combine(dir, "InterestingLevels.catalog.txt")));

@@ -154,4 +154,19 @@ public class SupportRuleTests : IDisposable
         Assert.Equal("on top of another valuable", Why(Spot(-3.2f, -3)));
         Assert.Equal("inside a wall or prop", Why(Spot(4, 4)));
     }
+
+    [Fact]
+    public void The_level_check_names_what_a_level_lacks()
+    {
+        var lg = new GameObject("Level").AddComponent<LevelGenerator>();
+        lg.ExtractionAmount = 1;
+        Validation.Run(lg);
+        Assert.Contains(_log, l => l.StartsWith("[check] level ") && l.Contains("): no truck spawn point; no rooms spawned; no start room; no extraction points."));
+        Room(0, 0).StartRoom = true;
+        lg.LevelPathTruck = new GameObject("Truck");
+        lg.LevelPathTruck.transform.position = new Vector3(0, 0, -40);
+        _log.Clear();
+        Validation.Run(lg);
+        Assert.Contains(_log, l => l.Contains("): truck area not on the navmesh; no extraction points."));
+    }
 }
