@@ -129,7 +129,8 @@ namespace UnityEngine
                 tFar = MathF.Min(tFar, t2);
                 if (tNear > tFar) return false;
             }
-            return true;
+            // A ray that starts inside a collider doesn't hit it.
+            return tNear > 0f;
         }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q)
