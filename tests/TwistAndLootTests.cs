@@ -53,12 +53,9 @@ public class TwistAndLootTests
         var log = World.Play(World.Station, () => { Cfg.DebugLogging.Value = true; Cfg.MaxSharePerMod.Value = 0.35f; });
         Assert.Contains(log, l => l.StartsWith("[valuables] plan ") && l.Contains("budget"));
         var placed = ValuableBalancer.PlacedThisLevel;
-        var mod = placed.Count(p => Catalog.Get(Find(p.obj.name)).Source == "spaceship");
+        var mod = placed.Count(p => Catalog.Get(World.Valuable(p.obj.name)).Source == "spaceship");
         Assert.True(mod <= Math.Ceiling(0.35 * placed.Count) + 1, $"{mod} of {placed.Count}");
     }
-
-    private static PrefabRef Find(string name)
-        => World.Run.levels.SelectMany(l => l.ValuablePresets).SelectMany(p => new[] { p.tiny, p.small, p.medium, p.big, p.wide, p.tall, p.veryTall }).SelectMany(x => x).First(r => r.PrefabName == name);
 
     [Fact]
     public void Spawn_spots_are_added_for_a_short_size_unless_switched_off()

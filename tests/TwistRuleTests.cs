@@ -118,6 +118,31 @@ public class TwistRuleTests
     }
 
     [Fact]
+    public void The_pantry_gets_explosive_loot_and_the_domino_room_fragile_loot_on_its_shelves()
+    {
+        List<(CrazyRoom Room, bool Explosive, bool FragileHalf, bool Shelf)> placed = new();
+        float Median(int size)
+        {
+            var f = World.Manor.ValuablePresets.SelectMany(l => l.ListOf(size)).Select(Catalog.Get).Where(e => !e.Broken && e.AvgValue > 0).Select(e => e.Fragility).Order().ToList();
+            return f[f.Count / 2];
+        }
+        for (int i = 0; i < 6 && !(placed.Any(p => p.Room == CrazyRoom.Pantry) && placed.Any(p => p.Room == CrazyRoom.Domino && p.Shelf)); i++)
+            World.PlayAndLook(World.Manor, () =>
+            {
+                Cfg.EaseIn.Value = false;
+                Cfg.FreshnessStrength.Value = 0f;
+                Cfg.PantryChance.Value = Cfg.DominoChance.Value = 1f;
+                Cfg.MaxCrazyPerMap.Value = 8;
+            }, () => placed = ValuableBalancer.PlacedThisLevel.Where(p => p.vol != null && CrazyGame.Of(p.vol.Module) != CrazyRoom.None)
+                .Select(p => (CrazyGame.Of(p.vol.Module), Catalog.Get(World.Valuable(p.obj.name)).Explosive,
+                    Catalog.Get(World.Valuable(p.obj.name)).Fragility >= Median((int)p.vol.VolumeType), p.vol.transform.position.y > 1f)).ToList());
+        Assert.Contains(placed, p => p.Room == CrazyRoom.Pantry && p.Explosive);
+        var shelves = placed.Where(p => p.Room == CrazyRoom.Domino && p.Shelf).ToList();
+        Assert.NotEmpty(shelves);
+        Assert.All(shelves, p => Assert.True(p.FragileHalf));
+    }
+
+    [Fact]
     public void A_theme_goes_only_to_a_room_whose_spots_and_lists_suit_it()
     {
         var presets = World.Manor.ValuablePresets;

@@ -49,6 +49,10 @@ internal static class World
         return log;
     }
 
+    /// <summary>The game's entry for a valuable by its name.</summary>
+    internal static PrefabRef Valuable(string name)
+        => Run.levels.SelectMany(l => l.ValuablePresets).SelectMany(p => Enumerable.Range(0, 7).SelectMany(p.ListOf)).First(r => r.PrefabName == name);
+
     /// <summary>Starts the session's map history afresh, so rolls don't depend on what earlier tests played.</summary>
     internal static void ForgetHistory()
         => typeof(HistoryStore).GetField("_h", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, new Planning.History());
