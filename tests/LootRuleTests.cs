@@ -96,20 +96,10 @@ public class LootRuleTests
     [Fact]
     public void Pacing_stands_aside_when_another_goal_mod_patches_the_goal()
     {
-        var other = new HarmonyLib.Harmony("other.goal.mod");
-        var checkedOnce = typeof(Pacing).GetField("_otherModChecked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
-        other.Patch(HarmonyLib.AccessTools.Method(typeof(ExtractionPoint), "HaulGoalSet"), postfix: new HarmonyLib.HarmonyMethod(typeof(LootRuleTests), nameof(Nothing)));
-        checkedOnce.SetValue(null, false);
-        try
-        {
-            var log = World.Play(World.Station);
-            Assert.Contains(log, l => l.StartsWith("[pacing] other.goal.mod also changes extraction goals: extraction pacing stands aside"));
-            Assert.DoesNotContain(log, l => l.StartsWith("[pacing] extraction "));
-        }
-        finally { other.UnpatchAll("other.goal.mod"); checkedOnce.SetValue(null, false); }
+        var log = World.PlayBesideOtherMod(World.Station, "other.goal.mod", HarmonyLib.AccessTools.Method(typeof(ExtractionPoint), "HaulGoalSet"), typeof(Pacing), "_otherModChecked");
+        Assert.Contains(log, l => l.StartsWith("[pacing] other.goal.mod also changes extraction goals: extraction pacing stands aside"));
+        Assert.DoesNotContain(log, l => l.StartsWith("[pacing] extraction "));
     }
-
-    private static void Nothing() { }
 
     [Fact]
     public void The_haul_goal_stays_as_rolled_while_players_can_reach_it()

@@ -111,26 +111,11 @@ public class MapRuleTests
         try { Assert.Contains(World.Play(World.Manor), l => l.StartsWith("[layout] kept the game's layout for this level (very small level")); }
         finally { World.Manor.Data.rooms = rooms; }
 
-        var deadEnds = World.Manor.ModulesDeadEnd1.ToList();
-        World.Manor.ModulesDeadEnd1.Clear();
-        var (d2, d3) = (World.Manor.ModulesDeadEnd2.ToList(), World.Manor.ModulesDeadEnd3.ToList());
-        World.Manor.ModulesDeadEnd2.Clear();
-        World.Manor.ModulesDeadEnd3.Clear();
-        try { Assert.Contains("[layout] game layout for this level: level 'Level - Manor' doesn't have the usual module types, its design is left as is", World.Play(World.Manor)); }
-        finally { World.Manor.ModulesDeadEnd1.AddRange(deadEnds); World.Manor.ModulesDeadEnd2.AddRange(d2); World.Manor.ModulesDeadEnd3.AddRange(d3); }
+        World.WithoutEntries(new[] { World.Manor.ModulesDeadEnd1, World.Manor.ModulesDeadEnd2, World.Manor.ModulesDeadEnd3 }, () =>
+            Assert.Contains("[layout] game layout for this level: level 'Level - Manor' doesn't have the usual module types, its design is left as is", World.Play(World.Manor)));
 
-        var other = new HarmonyLib.Harmony("other.layout.mod");
-        var checkedOnce = typeof(Layout).GetField("_foreignChecked", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
-        other.Patch(HarmonyLib.AccessTools.Method(typeof(LevelGenerator), "TileGeneration"), postfix: new HarmonyLib.HarmonyMethod(typeof(MapRuleTests), nameof(Nothing)));
-        checkedOnce.SetValue(null, false);
-        try
-        {
-            var log = World.Play(World.Manor);
-            Assert.Contains(log, l => l.StartsWith("[compat] other mods also patch the tile layout") && l.EndsWith("other.layout.mod"));
-            Assert.Contains("[layout] game layout for this level: another mod also changes the tile layout", log);
-        }
-        finally { other.UnpatchAll("other.layout.mod"); checkedOnce.SetValue(null, false); }
+        var log = World.PlayBesideOtherMod(World.Manor, "other.layout.mod", HarmonyLib.AccessTools.Method(typeof(LevelGenerator), "TileGeneration"), typeof(Layout), "_foreignChecked");
+        Assert.Contains(log, l => l.StartsWith("[compat] other mods also patch the tile layout") && l.EndsWith("other.layout.mod"));
+        Assert.Contains("[layout] game layout for this level: another mod also changes the tile layout", log);
     }
-
-    private static void Nothing() { }
 }

@@ -77,13 +77,11 @@ public class TwistRuleTests
     public void The_nest_takes_the_weakest_monsters_and_escalation_holds_back_the_next()
     {
         List<EnemyParent> guards = new(), held = new();
-        var log = new List<string>();
-        for (int i = 0; i < 4 && (guards.Count == 0 || held.Count == 0); i++)
-            log = World.PlayAndLook(World.Station, NestAndEscalating, () =>
-            {
-                guards = NestKeeper.All.ToList();
-                held = UnityEngine.Object.FindObjectsByType<EnemyParent>(UnityEngine.FindObjectsSortMode.None).Where(Escalation.IsHeld).ToList();
-            });
+        var log = World.PlayUntil(World.Station, _ => guards.Count > 0 && held.Count > 0, NestAndEscalating, () =>
+        {
+            guards = NestKeeper.All.ToList();
+            held = UnityEngine.Object.FindObjectsByType<EnemyParent>(UnityEngine.FindObjectsSortMode.None).Where(Escalation.IsHeld).ToList();
+        });
         Assert.Equal(CrazyGame.NestAdded, guards.Count);
         Assert.Equal(Math.Min(MapState.Plan!.Extractions.Count - 1, Cfg.EscalationMax.Value), held.Count);
         Assert.Empty(guards.Intersect(held));
@@ -97,21 +95,19 @@ public class TwistRuleTests
     {
         float jackpot = 0, others = 0;
         int goal = 0;
-        var log = new List<string>();
-        for (int i = 0; i < 6 && !log.Any(l => l.StartsWith("[jackpot] ")); i++)
-            log = World.PlayAndLook(World.Manor, () =>
-            {
-                Cfg.EaseIn.Value = false;
-                Cfg.FreshnessStrength.Value = 0f;
-                Cfg.JackpotChance.Value = 1f;
-                Cfg.JackpotShareMin.Value = Cfg.JackpotShareMax.Value = 0.3f;
-            }, () =>
-            {
-                goal = RoundDirector.instance.haulGoal;
-                var all = UnityEngine.Object.FindObjectsByType<ValuableObject>(UnityEngine.FindObjectsSortMode.None);
-                jackpot = CrazyGame.Jackpot == null ? 0 : Acc.DollarValueCurrent(CrazyGame.Jackpot);
-                others = all.Where(v => v != CrazyGame.Jackpot).Sum(v => Acc.DollarValueCurrent(v));
-            }, at: "[haul] ");
+        var log = World.PlayUntil(World.Manor, l => l.Any(x => x.StartsWith("[jackpot] ")), () =>
+        {
+            Cfg.EaseIn.Value = false;
+            Cfg.FreshnessStrength.Value = 0f;
+            Cfg.JackpotChance.Value = 1f;
+            Cfg.JackpotShareMin.Value = Cfg.JackpotShareMax.Value = 0.3f;
+        }, () =>
+        {
+            goal = RoundDirector.instance.haulGoal;
+            var all = UnityEngine.Object.FindObjectsByType<ValuableObject>(UnityEngine.FindObjectsSortMode.None);
+            jackpot = CrazyGame.Jackpot == null ? 0 : Acc.DollarValueCurrent(CrazyGame.Jackpot);
+            others = all.Where(v => v != CrazyGame.Jackpot).Sum(v => Acc.DollarValueCurrent(v));
+        }, at: "[haul] ", tries: 6);
         Assert.Contains(log, l => l.StartsWith("[jackpot] ") && l.Contains("(30 % of the goal)"));
         Assert.Equal(MathF.Round(goal * 0.3f), jackpot);
         Assert.True(goal <= others, $"goal {goal}, others {others}");
@@ -126,16 +122,15 @@ public class TwistRuleTests
             var f = World.Manor.ValuablePresets.SelectMany(l => l.ListOf(size)).Select(Catalog.Get).Where(e => !e.Broken && e.AvgValue > 0).Select(e => e.Fragility).Order().ToList();
             return f[f.Count / 2];
         }
-        for (int i = 0; i < 6 && !(placed.Any(p => p.Room == CrazyRoom.Pantry) && placed.Any(p => p.Room == CrazyRoom.Domino && p.Shelf)); i++)
-            World.PlayAndLook(World.Manor, () =>
-            {
-                Cfg.EaseIn.Value = false;
-                Cfg.FreshnessStrength.Value = 0f;
-                Cfg.PantryChance.Value = Cfg.DominoChance.Value = 1f;
-                Cfg.MaxCrazyPerMap.Value = 8;
-            }, () => placed = ValuableBalancer.PlacedThisLevel.Where(p => p.vol != null && CrazyGame.Of(p.vol.Module) != CrazyRoom.None)
-                .Select(p => (CrazyGame.Of(p.vol.Module), Catalog.Get(World.Valuable(p.obj.name)).Explosive,
-                    Catalog.Get(World.Valuable(p.obj.name)).Fragility >= Median((int)p.vol.VolumeType), p.vol.transform.position.y > 1f)).ToList());
+        World.PlayUntil(World.Manor, _ => placed.Any(p => p.Room == CrazyRoom.Pantry) && placed.Any(p => p.Room == CrazyRoom.Domino && p.Shelf), () =>
+        {
+            Cfg.EaseIn.Value = false;
+            Cfg.FreshnessStrength.Value = 0f;
+            Cfg.PantryChance.Value = Cfg.DominoChance.Value = 1f;
+            Cfg.MaxCrazyPerMap.Value = 8;
+        }, () => placed = ValuableBalancer.PlacedThisLevel.Where(p => p.vol != null && CrazyGame.Of(p.vol.Module) != CrazyRoom.None)
+            .Select(p => (CrazyGame.Of(p.vol.Module), Catalog.Get(World.Valuable(p.obj.name)).Explosive,
+                Catalog.Get(World.Valuable(p.obj.name)).Fragility >= Median((int)p.vol.VolumeType), p.vol.transform.position.y > 1f)).ToList(), tries: 6);
         Assert.Contains(placed, p => p.Room == CrazyRoom.Pantry && p.Explosive);
         var shelves = placed.Where(p => p.Room == CrazyRoom.Domino && p.Shelf).ToList();
         Assert.NotEmpty(shelves);
@@ -145,10 +140,8 @@ public class TwistRuleTests
     [Fact]
     public void A_theme_goes_only_to_a_room_whose_spots_and_lists_suit_it()
     {
-        var presets = World.Manor.ValuablePresets;
-        var saved = presets.Select(p => Enumerable.Range(3, 4).Select(s => p.ListOf(s).ToList()).ToList()).ToList();
-        foreach (var p in presets) for (int s = 3; s < 7; s++) p.ListOf(s).Clear();
-        try
+        var bigSizes = World.Manor.ValuablePresets.SelectMany(p => Enumerable.Range(3, 4).Select(p.ListOf)).ToList();
+        World.WithoutEntries(bigSizes, () =>
         {
             var log = World.Play(World.Manor, () =>
             {
@@ -159,11 +152,6 @@ public class TwistRuleTests
             Assert.Contains(MapState.Plan!.Themes, t => t.Theme == LootTheme.HeavyStorage);
             Assert.DoesNotContain(LootTheme.HeavyStorage, ThemedRooms.All.Select(kv => kv.Value));
             Assert.Contains(log, l => l.StartsWith("[features]") && (l.Contains("planned Heavy Storage, room didn't suit it") || l.Contains("Heavy Storage skipped")));
-        }
-        finally
-        {
-            for (int i = 0; i < presets.Count; i++)
-                for (int s = 3; s < 7; s++) presets[i].ListOf(s).AddRange(saved[i][s - 3]);
-        }
+        });
     }
 }

@@ -41,12 +41,37 @@ internal static class World
         return Lines.ToList();
     }
 
-    /// <summary>Plays up to four levels, until one shows what a rolled feature should; returns the last log.</summary>
-    internal static List<string> PlayUntil(Level level, Func<List<string>, bool> shown, Action? settings = null)
+    /// <summary>Plays up to tries levels (looking at each as PlayAndLook does), until one shows what a rolled
+    /// feature should; returns the last log.</summary>
+    internal static List<string> PlayUntil(Level level, Func<List<string>, bool> shown, Action? settings = null,
+        Action? look = null, string at = "[level ", int tries = 4)
     {
-        var log = Play(level, settings);
-        for (int i = 1; i < 4 && !shown(log); i++) log = Play(level, settings);
+        var log = PlayAndLook(level, settings, look ?? (() => { }), at);
+        for (int i = 1; i < tries && !shown(log); i++) log = PlayAndLook(level, settings, look ?? (() => { }), at);
         return log;
+    }
+
+    /// <summary>Plays one level while another mod (Harmony id) patches the game's method, with the plugin's
+    /// once-a-session check for other mods (the static flag checkedField of owner) made afresh.</summary>
+    internal static List<string> PlayBesideOtherMod(Level level, string id, System.Reflection.MethodBase method, Type owner, string checkedField)
+    {
+        var other = new HarmonyLib.Harmony(id);
+        var checkedOnce = owner.GetField(checkedField, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+        other.Patch(method, postfix: new HarmonyLib.HarmonyMethod(typeof(World), nameof(Nothing)));
+        checkedOnce.SetValue(null, false);
+        try { return Play(level); }
+        finally { other.UnpatchAll(id); checkedOnce.SetValue(null, false); }
+    }
+
+    private static void Nothing() { }
+
+    /// <summary>Runs body with these lists of the game's data emptied, and fills them again afterwards.</summary>
+    internal static void WithoutEntries(IList<List<PrefabRef>> lists, Action body)
+    {
+        var saved = lists.Select(l => l.ToList()).ToList();
+        foreach (var l in lists) l.Clear();
+        try { body(); }
+        finally { for (int i = 0; i < lists.Count; i++) lists[i].AddRange(saved[i]); }
     }
 
     /// <summary>The game's entry for a valuable by its name.</summary>
