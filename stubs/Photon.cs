@@ -1,5 +1,6 @@
 // Stand-in for Photon PUN 2 and Realtime: a room, its players and their custom properties, all in
-// this process's memory. Players other than the local one are played by the host program.
+// this process's memory. Players other than the local one are only entries in the room: they set
+// no properties of their own, as players without the mod.
 using System;
 using System.Collections;
 using System.Collections.Generic;

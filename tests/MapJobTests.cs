@@ -39,11 +39,22 @@ public class MapJobTests
     [Fact]
     public void A_centerpiece_is_kept_free_and_the_game_places_its_mega_room_there()
     {
+        // Every room is turned a quarter, so the mega room's floors lie on its own tiles only if its cells turn with it.
         var log = World.PlayUntil(World.Station, l => l.Any(x => x.Contains("mega room placed")),
-            () => { Cfg.CenterpieceChance.Value = 1f; Cfg.Shortcuts.Value = false; });
+            () => { Cfg.CenterpieceChance.Value = 1f; Cfg.Shortcuts.Value = false; Cfg.FreshnessStrength.Value = 0f; },
+            () => LevelGenerator.Instance.ModuleRotations = new[] { new UnityEngine.Vector3(0, 90, 0) }, at: "[layout] Level");
         var c = MapState.Plan!.Centerpiece!.Value;
         Assert.Contains(log, l => l.StartsWith("[features]") && l.Contains("mega room placed"));
         Assert.Equal(Module.Type.Mega, LevelGenerator.Instance.LevelGrid[c.X, c.Y].type);
+        // Each room's learned height is the spread of its own floors and ledge in the game data.
+        var heights = (Dictionary<string, float>)typeof(Verticality).GetField("Scores", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+        var modules = GameData.Load(null).modules;
+        Assert.All(heights, kv =>
+        {
+            var room = modules.Single(m => kv.Key.EndsWith("/" + m.name));
+            var levels = room.floors.Append(room.ledge ?? room.floors[0]).ToList();
+            Assert.Equal(levels.Max() - levels.Min(), kv.Value, 0.01f);
+        });
     }
 
     [Fact]

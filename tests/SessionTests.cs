@@ -38,9 +38,12 @@ public class SessionTests
         var dir = Host.NewConfigDir();
         Host.Run(dir, "--levels", "0");
         Host.Set(dir, "Debug logging", "true");
-        var output = Host.Run(dir, "--levels", "4", "--players", "3");
+        Host.Set(dir, "Monster Nest chance", "1");
+        Host.Set(dir, "Ease in at the start of a run", "false");
+        var output = Host.Run(dir, "--levels", "4", "--players", "7");
         Assert.Contains("[checksum] map ", output);
-        Assert.Contains("player(s) with the mod matched the host's map; 2 without it", output);
+        Assert.Contains("player(s) with the mod matched the host's map; 6 without it", output);
+        Assert.Contains("Monster Nest: 2 monster(s) guard it", output);
         Assert.Contains("[checksum] map matches the host's.", Host.Run(dir, "--levels", "1", "--client"));
     }
 }

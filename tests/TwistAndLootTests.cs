@@ -4,20 +4,24 @@ public class TwistAndLootTests
 {
     public TwistAndLootTests() => World.ForgetHistory();
 
-    private static void OnlyCrowded()
+    private static Action Only(BepInEx.Configuration.ConfigEntry<float> kept) => () =>
     {
         Cfg.ModifierChance.Value = 1f;
-        foreach (var w in new[] { Cfg.WeightSprawling, Cfg.WeightLabyrinth, Cfg.WeightTreasurePocket, Cfg.WeightGoldRush, Cfg.WeightLongHaul, Cfg.WeightScavengerHunt })
-            w.Value = 0f;
-    }
+        foreach (var w in new[] { Cfg.WeightSprawling, Cfg.WeightLabyrinth, Cfg.WeightTreasurePocket, Cfg.WeightGoldRush, Cfg.WeightLongHaul, Cfg.WeightCrowded, Cfg.WeightScavengerHunt })
+            if (w != kept) w.Value = 0f;
+    };
 
     [Fact]
     public void A_rolled_modifier_has_its_effect_and_is_announced_on_screen_and_truck()
     {
-        var log = World.Play(World.Manor, OnlyCrowded);
+        var log = World.Play(World.Manor, Only(Cfg.WeightCrowded));
         Assert.Equal(Planning.Modifier.Crowded, MapState.Modifier);
         Assert.Contains(log, l => l.StartsWith("[crowded] monsters "));
         Assert.True(EnemyDirector.instance.enemyList.Count == EnemyDirector.instance.totalAmount);
+        // A scavenger hunt asks for the small spots the game leaves unused.
+        var hunt = World.Play(World.Manor, Only(Cfg.WeightScavengerHunt));
+        Assert.Equal(Planning.Modifier.ScavengerHunt, MapState.Modifier);
+        Assert.Contains(hunt, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\[valuables\] plan .* asks scavenger hunt [1-9]"));
     }
 
     [Fact]

@@ -58,16 +58,14 @@ public static class Game
         foreach (var m in _monsters)
             (m.difficulty == 1 ? ed.enemiesDifficulty1 : m.difficulty == 2 ? ed.enemiesDifficulty2 : ed.enemiesDifficulty3)
                 .Add(new EnemySetup { name = m.name, difficulty = m.difficulty });
+        // The players are in the level while it generates, and stand at the truck once it is built.
+        int players = PhotonNetwork.InRoom ? PhotonNetwork.PlayerList.Length : 1;
+        var avatars = Enumerable.Range(1, players).Select(p => new GameObject("Player " + p).AddComponent<PlayerAvatar>()).ToList();
         lg.StartCoroutine(lg.Generate());
         for (int i = 0; i < 2000 && !lg.Generated; i++) Scene.Frame();
         if (!lg.Generated) throw new InvalidOperationException("the level did not finish generating");
         LevelBuilt?.Invoke();
-        int players = PhotonNetwork.InRoom ? PhotonNetwork.PlayerList.Length : 1;
-        for (int p = 0; p < players; p++)
-        {
-            var avatar = new GameObject("Player " + (p + 1)).AddComponent<PlayerAvatar>();
-            avatar.transform.position = lg.LevelPathTruck.transform.position;
-        }
+        foreach (var avatar in avatars) avatar.transform.position = lg.LevelPathTruck.transform.position;
         Playing = true;
         var rd = RoundDirector.instance;
         rd.StartRoundLogic();

@@ -184,7 +184,7 @@ public static class Spawner
         m.type = type;
         m.GridX = x;
         m.GridY = y;
-        var cells = mega?.tiles.Select(t => new Vector3((t.x - x) * span, 0, (t.y - y) * span)).ToArray() ?? new[] { Vector3.zero };
+        var cells = mega?.tiles.Select(t => Quaternion.Inverse(rot) * new Vector3((t.x - x) * span, 0, (t.y - y) * span)).ToArray() ?? new[] { Vector3.zero };
         var floors = new List<(GameObject Go, bool Open)>();
         foreach (var c in cells)
         {

@@ -251,7 +251,7 @@ public class ValuableDirector : MonoBehaviour
         {
             _volumes[s] = all.Where(v => (int)v.VolumeType == s).OrderBy(_ => Random.value).ToList();
             _valuables[s] = lg.Level.ValuablePresets.SelectMany(p => p.ListOf(s)).ToList();
-            _maxAmount[s] = _volumes[s].Count;
+            _maxAmount[s] = (_volumes[s].Count * 2 + 2) / 3;   // the game asks for about two in three spots of a size
             GetType().GetField(Sizes[s] + "Volumes").SetValue(this, _volumes[s]);
             GetType().GetField(Sizes[s] + "Valuables").SetValue(this, _valuables[s]);
         }
@@ -273,12 +273,12 @@ public class ValuableDirector : MonoBehaviour
         yield return null;
     }
 
-    /// <summary>Spawns one valuable on a spot; past the value budget the amount cap closes on the count.</summary>
+    /// <summary>Spawns one valuable resting on a spot; past the value budget the amount cap closes on the count.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ValuableObject SpawnValuable(PrefabRef _valuable, ValuableVolume _volume)
     {
         var obj = Spawner.Valuable((ValuableData)_valuable.Data, _valuable, true);
-        obj.transform.SetPositionAndRotation(_volume.transform.position + Vector3.up * 0.3f, _volume.transform.rotation);
+        obj.transform.SetPositionAndRotation(_volume.transform.position + Vector3.up * (obj.GetComponent<BoxCollider>().size.y * 0.5f), _volume.transform.rotation);
         obj.dollarValueCurrent = Mathf.Round(Random.Range(obj.valuePreset.valueMin, obj.valuePreset.valueMax));
         valuableTargetAmount++;
         totalCurrentValue += obj.dollarValueCurrent * 0.001f;
