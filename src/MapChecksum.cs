@@ -195,7 +195,8 @@ internal sealed class NetWatcher : MonoBehaviour
         }
         // Each subsystem gets its own try block, so an exception in one still lets the later ticks
         // run.
-        try { Escalation.Tick(); NestKeeper.Tick(); } catch (Exception e) { if (Cfg.DebugLogging.Value) Plugin.Log.LogInfo("[crazy] " + e.Message); }
+        try { Escalation.Tick(); } catch (Exception e) { if (Cfg.DebugLogging.Value) Plugin.Log.LogInfo("[crazy] " + e.Message); }
+        try { NestKeeper.Tick(); } catch (Exception e) { if (Cfg.DebugLogging.Value) Plugin.Log.LogInfo("[crazy] " + e.Message); }
         try { Tuning.Tick(); } catch (Exception e) { if (Cfg.DebugLogging.Value) Plugin.Log.LogInfo("[tuning] " + e.Message); }
         try { Announce.Tick(); } catch (Exception e) { if (Cfg.DebugLogging.Value) Plugin.Log.LogInfo("[announce] " + e.Message); }
         // The checksum tick is skipped entirely when that feature isn't patchable.
