@@ -22,7 +22,7 @@ public class LootRuleTests
         Assert.Equal(new[] { 4, 2 }, plan.Grants.Select(g => g.Asked));
         Assert.Equal(14, plan.Total);
         Assert.Equal(20f + (float)plan.Grants.Sum(g => g.BudgetK), plan.Budget);
-        Assert.Equal("plan 14 valuables (base game ~10), budget 25.5k, cap 13, floor 8; asks vault 2/4, bigger map 1/2 (shared under the cap)", plan.Describe());
+        Assert.Equal("plan up to 14 valuables (base game ~10), budget 25.5k, cap 13, floor 8; asks vault 2/4, bigger map 1/2 (shared under the cap)", plan.Describe());
 
         var roomy = Amounts(new[] { new LootAsk("vault", new[] { 0, 0, 2, 0, 0, 0, 0 }) }, rooms: 20);
         Assert.Equal((20, 20), (roomy.Cap, roomy.Floor));

@@ -56,7 +56,7 @@ namespace InterestingLevels.Planning
         public string Describe()
         {
             var asks = Grants.Where(g => g.Asked != 0).Select(g => $"{g.Name} {g.Granted}/{g.Asked}").ToList();
-            return $"plan {Total} valuables (base game ~{VanillaCount:0.#}), budget {Budget:0.0}k, cap {Cap}, floor {Floor}" +
+            return $"plan up to {Total} valuables (base game ~{VanillaCount:0.#}), budget {Budget:0.0}k, cap {Cap}, floor {Floor}" +
                    (GoldRush ? ", gold rush x0.7" : "") +
                    (asks.Count > 0 ? "; asks " + string.Join(", ", asks) + (Capped ? " (shared under the cap)" : "") : "");
         }
