@@ -4,7 +4,7 @@ namespace InterestingLevels.Tests;
 
 public class MapJobTests
 {
-    public MapJobTests() => World.ForgetHistory();
+    public MapJobTests() => World.StartAfresh();
 
     [Fact]
     public void Layout_variety_logs_the_layout_and_its_text_picture()

@@ -2,7 +2,7 @@ namespace InterestingLevels.Tests;
 
 public class TwistAndLootTests
 {
-    public TwistAndLootTests() => World.ForgetHistory();
+    public TwistAndLootTests() => World.StartAfresh();
 
     private static Action Only(BepInEx.Configuration.ConfigEntry<float> kept) => () =>
     {

@@ -6,6 +6,8 @@ namespace InterestingLevels.Tests;
 /// escalation's monsters, the jackpot's share and theme suitability.</summary>
 public class TwistRuleTests
 {
+    public TwistRuleTests() => World.StartAfresh();
+
     private static MakeResult Make(MakeConfig cfg, History? history = null, int extractions = 2, int rooms = 14, int seed = 3)
         => MapMaker.Make(new MakeRequest { Level = "L", Width = 10, Height = 8, StartX = 4, Rooms = rooms, Extractions = extractions, DeadEnds = 3, Seed = seed },
             cfg, history ?? new History(), () => 0);
@@ -88,7 +90,20 @@ public class TwistRuleTests
         Assert.True(guards.Max(g => (int)g.difficulty) <= held.Min(h => (int)h.difficulty));
         Assert.Contains(log, l => l.StartsWith("[escalating] DANGER RISES (1/"));
         Assert.Contains(log, l => l.StartsWith("[nest] the nest wakes up ("));
+
+        // With escalation failing on every tick (the game's DespawnedTimer missing), a player still wakes the nest.
+        var harmony = new HarmonyLib.Harmony("tests.escalation");
+        harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Escalation), nameof(Escalation.Tick)), prefix: new HarmonyLib.HarmonyMethod(typeof(TwistRuleTests), nameof(FieldMissing)));
+        try
+        {
+            log = World.PlayUntil(World.Station, l => l.Contains("[nest] the nest wakes up (a player came close)."), () => { NestAndEscalating(); Cfg.EscalatingChance.Value = 0f; },
+                () => { if (CrazyGame.NestModule != null) SemiFunc.PlayerGetList()[0].transform.position = CrazyGame.NestModule.transform.position; }, at: "[haul] ");
+        }
+        finally { harmony.UnpatchAll("tests.escalation"); }
+        Assert.Contains("[nest] the nest wakes up (a player came close).", log);
     }
+
+    private static void FieldMissing() => throw new MissingFieldException(nameof(EnemyParent), "DespawnedTimer");
 
     [Fact]
     public void The_jackpot_is_raised_to_its_share_of_the_goal_which_stays_reachable_without_it()
@@ -117,6 +132,7 @@ public class TwistRuleTests
     public void The_pantry_gets_explosive_loot_and_the_domino_room_fragile_loot_on_its_shelves()
     {
         List<(CrazyRoom Room, bool Explosive, bool FragileHalf, bool Shelf)> placed = new();
+        var shelf = (HashSet<ValuableVolume>)typeof(CrazyGame).GetField("Elevated", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
         float Median(int size)
         {
             var f = World.Manor.ValuablePresets.SelectMany(l => l.ListOf(size)).Select(Catalog.Get).Where(e => !e.Broken && e.AvgValue > 0).Select(e => e.Fragility).Order().ToList();
@@ -130,7 +146,7 @@ public class TwistRuleTests
             Cfg.MaxCrazyPerMap.Value = 8;
         }, () => placed = ValuableBalancer.PlacedThisLevel.Where(p => p.vol != null && CrazyGame.Of(p.vol.Module) != CrazyRoom.None)
             .Select(p => (CrazyGame.Of(p.vol.Module), Catalog.Get(World.Valuable(p.obj.name)).Explosive,
-                Catalog.Get(World.Valuable(p.obj.name)).Fragility >= Median((int)p.vol.VolumeType), p.vol.transform.position.y > 1f)).ToList(), tries: 6);
+                Catalog.Get(World.Valuable(p.obj.name)).Fragility >= Median((int)p.vol.VolumeType), shelf.Contains(p.vol))).ToList(), tries: 6);
         Assert.Contains(placed, p => p.Room == CrazyRoom.Pantry && p.Explosive);
         var shelves = placed.Where(p => p.Room == CrazyRoom.Domino && p.Shelf).ToList();
         Assert.NotEmpty(shelves);

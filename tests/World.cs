@@ -78,9 +78,13 @@ internal static class World
     internal static PrefabRef Valuable(string name)
         => Run.levels.SelectMany(l => l.ValuablePresets).SelectMany(p => Enumerable.Range(0, 7).SelectMany(p.ListOf)).First(r => r.PrefabName == name);
 
-    /// <summary>Starts the session's map history afresh, so rolls don't depend on what earlier tests played.</summary>
-    internal static void ForgetHistory()
-        => typeof(HistoryStore).GetField("_h", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, new Planning.History());
+    /// <summary>Starts the session's map history and the stand-in game's rolls afresh, so rolls don't depend on
+    /// what earlier tests played.</summary>
+    internal static void StartAfresh()
+    {
+        typeof(HistoryStore).GetField("_h", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, new Planning.History());
+        UnityEngine.Random.InitState(7);
+    }
 
     /// <summary>Plays one level and runs look while it stands, when a line starting with at is logged.</summary>
     internal static List<string> PlayAndLook(Level level, Action? settings, Action look, string at = "[level ")
