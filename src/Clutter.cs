@@ -261,7 +261,7 @@ namespace InterestingLevels
                     // Only a loose object blocking a zone is nudged; a fallen one, or one that
                     // could not be nudged, is destroyed instead.
                     if (why.StartsWith("blocking") && Nudge(o, modules)) { moved++; }
-                    else if (Remove(o.G)) { thinned++; o.G = null; }
+                    else if (Remove(o.G)) { thinned++; if (o.Room != null) perRoom[o.Room]--; o.G = null; }
                     // a loose object we could not move is left alone; it may just have been dropped there
                 }
                 else if (Swap(o, null)) { swapped++; }
@@ -302,7 +302,7 @@ namespace InterestingLevels
                     // A heap means at least three props of the same base name within 0.5 of one
                     // another; the first in the list is kept.
                     if (near.Count < 3) continue;
-                    foreach (var o in near.Skip(1)) { if (Remove(o.G)) { thinned++; o.G = null; } }
+                    foreach (var o in near.Skip(1)) { if (Remove(o.G)) { thinned++; if (o.Room != null) perRoom[o.Room]--; o.G = null; } }
                     if (Cfg.DebugLogging.Value) issues.Add($"pile of {near.Count} '{grp.Key}' cleared");
                 }
             }

@@ -91,6 +91,7 @@ public class LootRuleTests
         var even = new[] { -1, -1, -1 };
         foreach (var i in new[] { 1, 2, 0 }) even[i] = PacingMath.NextGoal(900, even, depths, i, 0);
         Assert.Equal(new[] { 300, 300, 300 }, even);
+        Assert.Equal(1, PacingMath.NextGoal(5, new[] { -1, -1, -1, -1, -1, -1 }, new[] { 0.1, 0.2, 0.3, 0.4, 0.5, 0.6 }, 0, 1));
     }
 
     [Fact]

@@ -156,6 +156,26 @@ public class SupportRuleTests : IDisposable
     }
 
     [Fact]
+    public void A_cleared_pile_no_longer_counts_against_its_rooms_limit()
+    {
+        Room(0, 0);
+        foreach (var (x, z) in new[] { (-2f, -2f), (-2.2f, -2f), (-2f, -2.2f), (3f, 3f), (-4f, 4f) })
+        {
+            var prop = new GameObject("Prop");
+            prop.transform.position = new Vector3(x, 0.3f, z);
+            prop.AddComponent<BoxCollider>().size = new Vector3(0.6f, 0.6f, 0.6f);
+            prop.AddComponent<Rigidbody>();
+            prop.AddComponent<PhysGrabObject>();
+            prop.AddComponent<NotValuableObject>();
+        }
+        var limit = Cfg.PropDensityLimit.Value;
+        Cfg.PropDensityLimit.Value = 4;
+        try { Clutter.Cleanup(new GameObject("Level").AddComponent<LevelGenerator>()); }
+        finally { Cfg.PropDensityLimit.Value = limit; }
+        Assert.Equal(3, UnityEngine.Object.FindObjectsByType<NotValuableObject>(FindObjectsSortMode.None).Length);
+    }
+
+    [Fact]
     public void The_level_check_names_what_a_level_lacks()
     {
         var lg = new GameObject("Level").AddComponent<LevelGenerator>();

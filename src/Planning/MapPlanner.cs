@@ -70,10 +70,10 @@ namespace InterestingLevels.Planning
             // but leave at least 1 room for each remaining pending
             share = Math.Max(1, share);
             // Caps the share so each other pending room can still get one room. With 10 left and 3
-            // pending, at most 8 goes to this one.
+            // pending, at most 8 goes to this one; with fewer left than pending, it still gets 1.
             var maxGiveable = leftoverRooms - (pending.Count - 1);
 
-            return Math.Min(share, maxGiveable);
+            return Math.Max(1, Math.Min(share, maxGiveable));
         }
     }
     
