@@ -175,8 +175,9 @@ internal static class Catalog
     private static CatalogEntry Get(PrefabRef r, int size, out bool isNew)
     {
         isNew = false;
-        // The lookup by reference comes first, so a ref seen before skips KeyOf and SourceOf.
-        if (ByRef.TryGetValue(r, out var byRef)) return byRef;
+        // The lookup by reference comes first, so a ref seen before skips KeyOf and SourceOf; an
+        // unknown size is still filled in.
+        if (ByRef.TryGetValue(r, out var byRef)) { if (byRef.Size < 0) byRef.Size = size; return byRef; }
         var key = KeyOf(r);
         if (!Entries.TryGetValue(key, out var e))
         {

@@ -640,12 +640,16 @@ namespace InterestingLevels
                     Acc.SpecialAmount(lg) = Special;
                     Acc.LevelGrid(lg) = Grid;
                     List<LevelGenerator.MegaTile> m = Acc.MegaTiles(lg);
-                    // The mega list is refilled only when both the live list and the saved copy
-                    // exist.
+                    // The mega list is refilled when both the live list and the saved copy exist; a
+                    // list the plan assigned where the game had none is taken away again.
                     if (m != null && Mega != null)
                     {
                         m.Clear();
                         m.AddRange(Mega);
+                    }
+                    else if (Mega == null)
+                    {
+                        Acc.MegaTiles(lg) = null;
                     }
                 }
                 catch (Exception e)

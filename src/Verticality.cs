@@ -84,12 +84,12 @@ internal static class Verticality
     internal static void Promote(LevelGenerator lg, bool longDrop)
     {
         float bias = Cfg.VerticalityBias.Value;  // 0 keeps the vanilla order at normal levels
+        string? tallest = null;
         if (longDrop)
         {
             // Long-drop levels always promote with at least bias 1.5, which gives a chance of 0.35
             // * 1.5 = 0.525 per room below.
             bias = Mathf.Max(bias, 1.5f);
-            string? tallest = null;
             // Starting at the threshold means only a room strictly taller than 1.6 m can become
             // the tallest; with none known, nothing is moved to the front.
             float best = MultiLevel;
@@ -135,6 +135,8 @@ internal static class Verticality
                 // game built them.
                 if (hits.Count == 0) continue;
                 MapState.Rng.Shuffle(hits);   // several multi-level rooms land in varying order
+                // The tallest room, moved to the front at a long-drop level, stays first.
+                if (tallest != null && list[0]?.ResourcePath == tallest) { var first = list[0]; rest.Remove(first); hits.Remove(first); hits.Insert(0, first); }
                 list.Clear();
                 list.AddRange(hits);
                 list.AddRange(rest);

@@ -307,7 +307,7 @@ namespace InterestingLevels.Planning
             {
                 // While more than two hub rooms remain, row 1 is refused. The last two may still
                 // land there if nothing else is free.
-                if (c.Y < 2 && hubTarget - count > 2) return 0; // keep the hub off the exit row
+                if (c.Y < 2 && hubTarget - count - (hub.Count - 1) > 2) return 0; // keep the hub off the exit row
                 int touching = 0;
                 for (int d = 0; d < 4; d++) if (hub.Contains(new Cell(c.X + Plan.DX[d], c.Y + Plan.DY[d]))) touching++;
                 if (touching == 0) return 0;
