@@ -134,13 +134,13 @@ public static class CrazyRooms
     private static List<Cell> Candidates(Plan p, CrazyRoom kind, HashSet<Cell> main,
                                          HashSet<Cell> taken, Rng rng)
     {
-        var scored = new List<(Cell cell, double sort)>();
+        var scored = new List<(Cell cell, double score)>();
         for (int x = 0; x < p.Width; x++)
             for (int y = 1; y < p.Height; y++)
             {
                 var c = new Cell(x, y);
-                var kind2 = p.Cells[x, y];
-                if (kind2 != CellKind.Room && kind2 != CellKind.DeadEnd) continue;
+                var cellKind = p.Cells[x, y];
+                if (cellKind != CellKind.Room && cellKind != CellKind.DeadEnd) continue;
                 if (p.Tags[x, y] != RoomTag.None) continue;
                 if (p.InCenterpiece(x, y) || p.InShortcut(c) || p.InTheme(c) || taken.Contains(c)) continue;
                 if (p.SpiralHeart.HasValue && p.SpiralHeart.Value.Equals(c)) continue;
@@ -151,7 +151,7 @@ public static class CrazyRooms
                     case CrazyRoom.Nest:   // deep room, away from truck and extraction
                         // Nest needs depth of at least 0.45 and scores up to 1.5 extra for three
                         // room neighbours.
-                        if (kind2 != CellKind.Room || depth < 0.45 || NearTruckOrExtraction(p, c)) continue;
+                        if (cellKind != CellKind.Room || depth < 0.45 || NearTruckOrExtraction(p, c)) continue;
                         score = depth + 0.5 * Math.Min(3, RoomNeighbors(p, c));
                         break;
                     case CrazyRoom.Pantry: // mid-depth, away from truck and extraction
@@ -160,20 +160,20 @@ public static class CrazyRooms
                         score = 1.0 - Math.Abs(depth - 0.6) + (main.Contains(c) ? 0 : 0.3);
                         break;
                     case CrazyRoom.Domino:
-                        if (kind2 != CellKind.Room || depth < 0.30) continue;
+                        if (cellKind != CellKind.Room || depth < 0.30) continue;
                         score = 1.0 - Math.Abs(depth - 0.55) + 0.2 * RoomNeighbors(p, c);
                         break;
                     default:
                         // Other kinds need depth of at least 0.6 and favour the main path or
                         // detour cells by 0.5.
-                        if (kind2 != CellKind.Room || depth < 0.6) continue;
+                        if (cellKind != CellKind.Room || depth < 0.6) continue;
                         score = depth + (main.Contains(c) || p.DetourCells.Contains(c) ? 0.5 : 0);
                         break;
                 }
                 // Up to 0.3 of random jitter mixes near ties but rarely outweighs real score gaps.
                 scored.Add((c, score + rng.Next01() * 0.3));
             }
-        scored.Sort((a, b) => b.sort.CompareTo(a.sort));
+        scored.Sort((a, b) => b.score.CompareTo(a.score));
         var list = new List<Cell>();
         foreach (var sc in scored) list.Add(sc.cell);
         return list;

@@ -281,28 +281,28 @@ namespace InterestingLevels.Planning
             // to rest, where the module list uses it.
             if (a < 0 || b < 0) return false;
             string kind = line.Substring(0, a);
-            string level = line.Substring(a + 1, b - a - 1);
+            string key = line.Substring(a + 1, b - a - 1);
             string rest = line.Substring(b + 1);
-            if (level.Length == 0 || level.Length > 200) return false;
+            if (key.Length == 0 || key.Length > 200) return false;
             if (kind == "R")
             {
                 // Loading keeps at most 256 categories, so a swollen file cannot grow the recent
                 // table without bound.
-                if (_recent.Count >= 256 && !_recent.ContainsKey(level)) return false;
+                if (_recent.Count >= 256 && !_recent.ContainsKey(key)) return false;
                 // Every loaded category is capped at ModuleMemory. Shorter categories drop back to
                 // their own length on their next Push.
-                _recent[level] = rest.Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(ModuleMemory).ToList();
+                _recent[key] = rest.Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(ModuleMemory).ToList();
                 return true;
             }
             if (kind == "F")
             {
-                var f = Fingerprint.Parse(level, rest);
+                var f = Fingerprint.Parse(key, rest);
                 if (f == null) return false;
                 List<Fingerprint> maps;
-                if (!_maps.TryGetValue(level, out maps))
+                if (!_maps.TryGetValue(key, out maps))
                 {
                     if (_maps.Count >= MaxLevels) return false;
-                    _maps[level] = maps = new List<Fingerprint>();
+                    _maps[key] = maps = new List<Fingerprint>();
                 }
                 maps.Insert(0, f);
                 // Records arrive oldest first, so the entry dropped from the end is the oldest one

@@ -51,7 +51,7 @@ namespace InterestingLevels.Planning
                     counts[best]++;
                     // The check comes after the item is counted, so the item that crosses the
                     // budget is still placed, as in the game's own rule.
-                    if (spent > (double)budgetK) break;
+                    if (spent > budgetK) break;
                 }
                 count += placed;
                 value += spent;
@@ -206,16 +206,16 @@ namespace InterestingLevels.Planning
             double depth, RoomTag tag, LootTheme theme, bool goldRush, double gradient, List<double> w)
         {
             w.Clear();
-            double avgMedian = 0, fragMedian = 0, fragCut = float.MaxValue, fragFloor = 0;
+            double avgMedian = 0, goldRushCut = 0, junkCut = float.MaxValue, fragFloor = 0;
             var values = items.Where(i => i.Usable && i.Avg > 0).Select(i => i.Avg).OrderBy(v => v).ToList();
             var frags = items.Where(i => i.Usable && i.Avg > 0).Select(i => i.Fragility).OrderBy(v => v).ToList();
             if (values.Count > 0)
             {
                 avgMedian = values[values.Count / 2];
                 // The gold-rush and junk thresholds are picked from the sorted values list. With 5
-                // values the median is index 2, fragMedian index 3 and fragCut index 1.
-                fragMedian = values.Count >= 3 ? values[(int)(values.Count * 0.6)] : avgMedian;   // a "high" split needs room to move
-                fragCut = values.Count >= 3 ? values[Math.Max(0, (int)(values.Count * 0.4) - 1)] : avgMedian;
+                // values the median is index 2, goldRushCut index 3 and junkCut index 1.
+                goldRushCut = values.Count >= 3 ? values[(int)(values.Count * 0.6)] : avgMedian;   // a "high" split needs room to move
+                junkCut = values.Count >= 3 ? values[Math.Max(0, (int)(values.Count * 0.4) - 1)] : avgMedian;
                 fragFloor = frags[frags.Count / 2];
             }
             // Depth 0.5 is neutral. Gradient 1 at depth 1 gives 0.6, and a vault adds 0.8.
@@ -242,13 +242,13 @@ namespace InterestingLevels.Planning
                 // float.MaxValue, so nothing is filtered.
                 if (v > 0 && it.Avg > 0)
                 {
-                    if (goldRush && it.Avg < fragMedian) v = 0;
+                    if (goldRush && it.Avg < goldRushCut) v = 0;
                     if (theme == LootTheme.FragileGallery)
                     {
                         if (it.Avg < avgMedian || it.Fragility < fragFloor) v = 0;
                         else v *= 1 + Clamp(it.Fragility, 0, 100) / 50.0;
                     }
-                    else if (theme == LootTheme.JunkRoom && it.Avg > fragCut) v = 0;
+                    else if (theme == LootTheme.JunkRoom && it.Avg > junkCut) v = 0;
                 }
                 // w gets exactly one weight per item, in item order, so callers can index it
                 // alongside items.

@@ -55,7 +55,7 @@ namespace InterestingLevels.Planning
         public int StartDirection;
         public int Rooms, DeadEnds;
         public bool Centerpiece, Shortcut;
-        public readonly System.Collections.Generic.List<(string Step, Exception Error)> StepFailures = new System.Collections.Generic.List<(string Step, Exception Error)>();
+        public readonly List<(string Step, Exception Error)> StepFailures = new List<(string Step, Exception Error)>();
         public int ThemedRooms;
         public Modifier Modifier2;                      // the wildcard's second modifier
         /// <summary>

@@ -180,17 +180,17 @@ namespace InterestingLevels.Planning
                     List<double> wildWeights = Wildcards.Pairs.Select(pr =>
                         // LongHaul needs an ordinary extraction point; nothing from the last map repeats;
                         // no TreasurePocket right after a vault
-                        ((pr.Item1 == Modifier.LongHaul || pr.Item2 == Modifier.LongHaul)
+                        ((pr.A == Modifier.LongHaul || pr.B == Modifier.LongHaul)
                             && (req.Extractions <= 0 || res.Spiral || res.Stranded))
-                        || (lastMods.Contains(pr.Item1.ToString()) || lastMods.Contains(pr.Item2.ToString()))
+                        || (lastMods.Contains(pr.A.ToString()) || lastMods.Contains(pr.B.ToString()))
                         || (fresh > 0.0 && lastSpecial.Contains(RoomTag.Vault)
-                            && (pr.Item1 == Modifier.TreasurePocket || pr.Item2 == Modifier.TreasurePocket))
+                            && (pr.A == Modifier.TreasurePocket || pr.B == Modifier.TreasurePocket))
                         ? 0.0 : 1.0).ToList();
                     int wildPick = history.PickFresh("wildcard", wildNames, wildWeights, fresh, rng);
                     if (wildPick >= 0 && wildWeights[wildPick] > 0.0)
                     {
-                        res.Modifier = Wildcards.Pairs[wildPick].Item1;
-                        res.Modifier2 = Wildcards.Pairs[wildPick].Item2;
+                        res.Modifier = Wildcards.Pairs[wildPick].A;
+                        res.Modifier2 = Wildcards.Pairs[wildPick].B;
                     }
                     else
                     {
@@ -224,11 +224,11 @@ namespace InterestingLevels.Planning
                     break;
                 default:
                     // The structural rooms: on a small map at most one of them.
-                    bool struc_ok = !res.SmallMap || structured == 0;
+                    bool structuralOk = !res.SmallMap || structured == 0;
                     switch (name)
                     {
                         case "Nest":
-                            if (!pick(name, crazy.Nest, struc_ok))
+                            if (!pick(name, crazy.Nest, structuralOk))
                             {
                                 break;
                             }
@@ -236,7 +236,7 @@ namespace InterestingLevels.Planning
                             structured++;
                             break;
                         case "Jackpot":
-                            if (!pick(name, crazy.Jackpot, struc_ok))
+                            if (!pick(name, crazy.Jackpot, structuralOk))
                             {
                                 break;
                             }
@@ -244,7 +244,7 @@ namespace InterestingLevels.Planning
                             structured++;
                             break;
                         case "Pantry":
-                            if (!pick(name, crazy.Pantry, struc_ok))
+                            if (!pick(name, crazy.Pantry, structuralOk))
                             {
                                 break;
                             }
@@ -252,7 +252,7 @@ namespace InterestingLevels.Planning
                             structured++;
                             break;
                         case "Domino":
-                            if (!pick(name, crazy.Domino, struc_ok))
+                            if (!pick(name, crazy.Domino, structuralOk))
                             {
                                 break;
                             }
@@ -439,29 +439,29 @@ namespace InterestingLevels.Planning
 
             // Room targets for the shortcut and spiral rungs of the build ladder, capped at 42% of
             // the usable area.
-            int softTarget = roomTarget;
-            int concreteTarget = roomTarget;
-            bool wcHasExtractions = req.Extractions >= 1;
-            if (wantShortcut && wcHasExtractions)
+            int shortcutTarget = roomTarget;
+            int miniShortcutTarget = roomTarget;
+            bool hasExtractions = req.Extractions >= 1;
+            if (wantShortcut && hasExtractions)
             {
-                int shortcutCells = (int)System.Math.Floor(0.42 * req.Width * (req.Height - 1)); // the usable area
+                int areaCap = (int)System.Math.Floor(0.42 * req.Width * (req.Height - 1)); // the usable area
                 // The upper bounds are +8 and +6 rooms. For example, 20 rooms with 29 cells give
-                // soft 28 and concrete 26. When the area is smaller than roomTarget, Max keeps
+                // 28 for the shortcut and 26 for the mini shortcut. When the area is smaller than roomTarget, Max keeps
                 // roomTarget.
-                softTarget = System.Math.Max(roomTarget, System.Math.Min(roomTarget + 9 - 1, shortcutCells));
-                concreteTarget = System.Math.Max(roomTarget, System.Math.Min(roomTarget + 7 - 1, shortcutCells));
+                shortcutTarget = System.Math.Max(roomTarget, System.Math.Min(roomTarget + Planner.RingCost - 1, areaCap));
+                miniShortcutTarget = System.Math.Max(roomTarget, System.Math.Min(roomTarget + Planner.MiniRingCost - 1, areaCap));
             }
-            int softSpiralTarget = roomTarget;
-            if (res.Spiral && wcHasExtractions)
+            int spiralTarget = roomTarget;
+            if (res.Spiral && hasExtractions)
             {
-                int spiralCells = (int)System.Math.Floor(0.42 * req.Width * (req.Height - 1));
+                int areaCap = (int)System.Math.Floor(0.42 * req.Width * (req.Height - 1));
                 // At least 16 rooms, at most 8 more than asked, within the area. For example, 10
                 // rooms and 29 cells give 16.
-                softSpiralTarget = System.Math.Max(roomTarget, System.Math.Min(System.Math.Max(roomTarget, 16), System.Math.Min(roomTarget + 8, spiralCells)));
+                spiralTarget = System.Math.Max(roomTarget, System.Math.Min(System.Math.Max(roomTarget, 16), System.Math.Min(roomTarget + 8, areaCap)));
             }
-            // The medium rung works the same way with a floor of 12 and +7. For example, 10 rooms
+            // The mini spiral rung works the same way with a floor of 12 and +7. For example, 10 rooms
             // give 12.
-            int mediumSpiralTarget = res.Spiral && wcHasExtractions
+            int miniSpiralTarget = res.Spiral && hasExtractions
                 ? System.Math.Max(roomTarget, System.Math.Min(System.Math.Max(roomTarget, 12), System.Math.Min(roomTarget + 7, (int)System.Math.Floor(0.42 * req.Width * (req.Height - 1)))))
                 : roomTarget;
 
@@ -487,8 +487,8 @@ namespace InterestingLevels.Planning
                 Rng stream = new Rng(req.Seed ^ unchecked((int)0x9E3779B9 * (t + 1)));
                 Plan cand = BuildOne(req, cfg, roomTarget, deadEndTarget, shape,
                     res, special, stream, elapsedMs, ref wantCentre, ref wantShortcut,
-                    history, fresh, softTarget, concreteTarget,
-                    softSpiralTarget, mediumSpiralTarget, out reason);
+                    history, fresh, shortcutTarget, miniShortcutTarget,
+                    spiralTarget, miniSpiralTarget, out reason);
                 if (cand == null)
                 {
                     continue;
@@ -612,13 +612,13 @@ namespace InterestingLevels.Planning
                 bool wantS = wantShortcut && tries < 7;
                 // Tries 0 to 5 stay spiral, 4 and 5 as the mini spiral. From try 6 on, a spiral
                 // request falls back to Classic, and the other shapes also become Classic.
-                bool wantSpiralConcrete = shape == Shape.Spiral && tries < 6;
-                bool padderPlain = wantSpiralConcrete && tries >= 4;
+                bool wantSpiral = shape == Shape.Spiral && tries < 6;
+                bool miniSpiral = wantSpiral && tries >= 4;
                 PlanSettings settings = new PlanSettings
                 {
-                    Shape = wantSpiralConcrete ? Shape.Spiral : (tries >= 6 || shape == Shape.Spiral ? Shape.Classic : shape),
-                    Rooms = wantSpiralConcrete ? (padderPlain ? miniSpiralRooms : spiralRooms) : (wantS ? ((tries < 4) ? shortcutRooms : miniShortcutRooms) : rooms),
-                    MiniSpiral = padderPlain,
+                    Shape = wantSpiral ? Shape.Spiral : (tries >= 6 || shape == Shape.Spiral ? Shape.Classic : shape),
+                    Rooms = wantSpiral ? (miniSpiral ? miniSpiralRooms : spiralRooms) : (wantS ? ((tries < 4) ? shortcutRooms : miniShortcutRooms) : rooms),
+                    MiniSpiral = miniSpiral,
                     LoopFrequency = cfg.LoopFrequency,
                     BranchFrequency = cfg.BranchFrequency,
                     Labyrinth = res.Has(Modifier.Labyrinth),
@@ -647,7 +647,7 @@ namespace InterestingLevels.Planning
                     continue;
                 }
                 if (plan == null) { continue; }
-                if (wantSpiralConcrete && plan.Shape != Shape.Spiral)
+                if (wantSpiral && plan.Shape != Shape.Spiral)
                 {
                     err = "no room for a spiral";
                     continue;
@@ -682,11 +682,11 @@ namespace InterestingLevels.Planning
                 }
                 // A shortcut that does not hold does not fail the candidate. Only the shortcut
                 // cells are cleared.
-                if (plan.ShortcutCells.Count > 0 && !Planner.ShortcutHolds(plan, out string sscc))
+                if (plan.ShortcutCells.Count > 0 && !Planner.ShortcutHolds(plan, out string why))
                 {
                     // A shortcut that doesn't hold is removed; the candidate stays.
                     plan.ClearShortcut();
-                    err = "shortcut didn't hold (" + sscc + ")";
+                    err = "shortcut didn't hold (" + why + ")";
                 }
                 int askedRooms = settings.Rooms;
                 // The plan was enlarged to fit a shortcut but got none, so it is retried rather

@@ -13,20 +13,20 @@ namespace InterestingLevels.Planning
 
             // count of other rooms that are shallower than this one.
             // for equal depth, earlier index ranks shallower so positions are unique.
-            var deeperCount = 0;
+            var shallowerCount = 0;
             // Ranks are unique even when depths tie, so the weights spread evenly over 0..n-1
             // regardless of duplicate depths.
             for (var i = 0; i < n; i++)
                 if (depths[i] < depths[index] || (depths[i] == depths[index] && i < index))
-                    deeperCount++;
+                    shallowerCount++;
 
             // treat unevenness as 0..1
             var u = Math.Max(0, Math.Min(1, unevenness));
 
             // Weight rises linearly from 1 for the shallowest room to 1 + 3u for the deepest.
-            // Example: 5 rooms, u = 1, this room ranked third shallowest (deeperCount 2) gives 1 +
+            // Example: 5 rooms, u = 1, this room ranked third shallowest (shallowerCount 2) gives 1 +
             // 3 * 2 / 4 = 2.5. With u = 0 every room weighs 1.
-            return 1.0 + 3.0 * u * (double)deeperCount / Math.Max(1, n - 1);
+            return 1.0 + 3.0 * u * shallowerCount / Math.Max(1, n - 1);
         }
 
         /// <summary>
@@ -38,23 +38,23 @@ namespace InterestingLevels.Planning
         public static int NextGoal(int total, IList<int> assigned, IList<double> depths, int index, double unevenness)
         {
             var n = depths.Count;
-            var leftoverRooms = total;
+            var leftover = total;
             var pending = new List<int>();
             for (var i = 0; i < n; i++)
             {
                 if (assigned[i] >= 0)
-                    leftoverRooms -= assigned[i];
+                    leftover -= assigned[i];
                 else
                     pending.Add(i);
             }
 
             // if queried index already assigned or no rooms left
-            if (!pending.Contains(index) || leftoverRooms <= 0)
-                return Math.Max(1, leftoverRooms);
+            if (!pending.Contains(index) || leftover <= 0)
+                return Math.Max(1, leftover);
 
             // last one takes all
             if (pending.Count == 1)
-                return leftoverRooms;
+                return leftover;
 
             // weighted share from leftover rooms
             var totalWeight = pending.Sum(i => Weight(depths, i, unevenness));
@@ -65,13 +65,13 @@ namespace InterestingLevels.Planning
             // Example: 10 rooms left, weights 1 and 3 pending, asking for the weight-3 room gives
             // round(10 * 3 / 4) = round(7.5) = 8 under banker's rounding.
             var share = (int)Math.Round(
-                (double)leftoverRooms * thisWeight / totalWeight);
+                leftover * thisWeight / totalWeight);
             
             // but leave at least 1 room for each remaining pending
             share = Math.Max(1, share);
             // Caps the share so each other pending room can still get one room. With 10 left and 3
             // pending, at most 8 goes to this one; with fewer left than pending, it still gets 1.
-            var maxGiveable = leftoverRooms - (pending.Count - 1);
+            var maxGiveable = leftover - (pending.Count - 1);
 
             return Math.Max(1, Math.Min(share, maxGiveable));
         }
@@ -118,7 +118,7 @@ namespace InterestingLevels.Planning
             // The modulo gives a slight bias toward low values when the span does not divide 2^64.
             // An empty or reversed range returns min without drawing, which leaves the sequence
             // unadvanced.
-            return min + (int)(NextU() % (ulong)(long)(maxExclusive - min));
+            return min + (int)(NextU() % (ulong)(maxExclusive - min));
         }
 
         /// <summary>
@@ -244,12 +244,10 @@ namespace InterestingLevels.Planning
             return false;
         }
 
-        // mini spiral: extra cells forming a small 3-room bend path outside the main
-        // shape, bridging the high and low part of the layout. Endpoints stitch onto the
-        // nearest connected cells.
+        // spiral: its cells in order, from the room above the start inwards.
         public readonly List<Cell> SpiralPath = new List<Cell>();
-        public Cell? SpiralHeart;                 // the plateau the spiral climbs onto
-        public Cell? SpiralBridge;                // the door between the spiral and the heart
+        public Cell? SpiralHeart;                 // the last cell of the path, the spiral's heart
+        public Cell? SpiralBridge;                // the cell that joins two laps of the spiral
         
         public readonly List<CrazySlot> Crazy = new List<CrazySlot>();
 
