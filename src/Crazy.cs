@@ -61,8 +61,8 @@ internal static class Crazy
                 // The lookup runs once per session; a missing RepoRPG leaves _chapterAt null and
                 // is not searched for again.
                 _rpgResolved = true;
-                var cfg = AccessTools.TypeByName("RepoRPG.RunShape");
-                var m = cfg != null ? AccessTools.Method(cfg, "ChapterAt", new[] { typeof(int) }) : null;
+                var runShape = AccessTools.TypeByName("RepoRPG.RunShape");
+                var m = runShape != null ? AccessTools.Method(runShape, "ChapterAt", new[] { typeof(int) }) : null;
                 // The method is only used when it returns int, since its result is cast to int.
                 if (m != null && m.ReturnType == typeof(int)) _chapterAt = m;
             }

@@ -105,16 +105,16 @@ namespace InterestingLevels
 
             var spotsByModule = UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None)
                 .Where(v => ModuleOf(v) != null).GroupBy(ModuleOf).ToDictionary(g => g.Key, g => g.ToList());
-            var pillarsByCell = new Dictionary<Cell, Module>();
+            var modulesByCell = new Dictionary<Cell, Module>();
             // Maps each map cell to its module. When two modules report the same cell, the later
             // one found replaces the earlier.
             foreach (var m in UnityEngine.Object.FindObjectsByType<Module>(FindObjectsSortMode.None))
                 if (m != null && MapState.ModuleCell(m, out var cx, out var cy))
-                    pillarsByCell[new Cell(cx, cy)] = m;
+                    modulesByCell[new Cell(cx, cy)] = m;
             // Which sizes the preset lists actually offer, to aim at ones that can really appear.
-            var available = new int[7];
+            var available = new int[LootMath.Sizes];
             foreach (var presetChild in Acc.Presets(level))
-                for (var s = 0; s < 7; s++)
+                for (var s = 0; s < LootMath.Sizes; s++)
                 {
                     var list = Acc.PresetList(presetChild, s);
                     if (list != null) foreach (var r in list)
@@ -138,11 +138,11 @@ namespace InterestingLevels
                     // A room already taken by an earlier slot is passed over, so one room never
                     // gets two kinds. The first cell that suits wins, and the return leaves the
                     // lambda.
-                    if (!pillarsByCell.TryGetValue(cellInRoom, out var pillar) || Rooms.ContainsKey(pillar)) continue;
-                    if (ThemedRooms.Of(pillar) != LootTheme.None || pillar.type == Module.Type.Extraction ||
-                        pillar.type == Module.Type.Passage || Acc.StartRoom?.Invoke(pillar) == true) continue;
+                    if (!modulesByCell.TryGetValue(cellInRoom, out var module) || Rooms.ContainsKey(module)) continue;
+                    if (ThemedRooms.Of(module) != LootTheme.None || module.type == Module.Type.Extraction ||
+                        module.type == Module.Type.Passage || Acc.StartRoom?.Invoke(module) == true) continue;
 
-                    spotsByModule.TryGetValue(pillar, out var spots);
+                    spotsByModule.TryGetValue(module, out var spots);
                     spots ??= new List<ValuableVolume>();
                     string skip = null;
                     switch (slot.Kind)
@@ -151,7 +151,7 @@ namespace InterestingLevels
                             // Fetched lazily, once per Resolve. If fetching fails, the list is
                             // empty and every nest is skipped for lack of points.
                             cachedPoints ??= SafePoints();
-                            var pointsHere = cachedPoints.Any(lp => lp != null && lp.GetComponentInParent<Module>() == pillar);
+                            var pointsHere = cachedPoints.Any(lp => lp != null && lp.GetComponentInParent<Module>() == module);
                             // A nest needs monster spawn points, and a spot for its prize:
                             // one the map has here, or one the run adds.
                             if (!pointsHere) skip = "no monster spawn points";
@@ -183,11 +183,11 @@ namespace InterestingLevels
                             Log.Add($"{Label(slot.Kind)}: room {cellInRoom} skipped ({skip})");
                         continue;
                     }
-                    Rooms[pillar] = slot.Kind;
-                    if (slot.Kind == CrazyRoom.Nest) NestModule = pillar;
+                    Rooms[module] = slot.Kind;
+                    if (slot.Kind == CrazyRoom.Nest) NestModule = module;
                     if (slot.Kind == CrazyRoom.Pantry)
                         for (var d = 0; d < 4; d++)
-                            if (pillarsByCell.TryGetValue(new Cell(cellInRoom.X + Plan.DX[d], cellInRoom.Y + Plan.DY[d]), out var n))
+                            if (modulesByCell.TryGetValue(new Cell(cellInRoom.X + Plan.DX[d], cellInRoom.Y + Plan.DY[d]), out var n))
                                 NearPantry.Add(n);
                     if (slot.Kind == CrazyRoom.Jackpot)
                         _jackpotSize = BestSize(spots, available, new[] { 4, 5, 6, 3 },
@@ -314,22 +314,22 @@ namespace InterestingLevels
         internal static (int total, float value, string note) Bonus(
             int[] maxAmount, List<ValuableVolume>[] volumes, List<PrefabRef>[] valuables, int total, float value)
         {
-            var jackpots = 0;
+            var dominoes = 0;
             var explosives = 0;
             // The caps of 6 and 3 are shared across all sizes, so earlier sizes use them up first.
-            for (var s = 0; s < volumes.Length && s < 7; s++)
+            for (var s = 0; s < volumes.Length && s < LootMath.Sizes; s++)
             {
                 if (volumes[s] == null) continue;
                 // At most six shelf and table spots of domino rooms, and at most three
                 // small spots of pantries.
                 var elevated = Mathf.Min(
-                    volumes[s].Count(v => Of(ModuleOf(v)) == CrazyRoom.Domino && Elevated.Contains(v)), 6 - jackpots);
+                    volumes[s].Count(v => Of(ModuleOf(v)) == CrazyRoom.Domino && Elevated.Contains(v)), 6 - dominoes);
                 var boosted = s <= 3 ? Mathf.Min(
                     volumes[s].Count(v => Of(ModuleOf(v)) == CrazyRoom.Pantry), 3 - explosives) : 0;
-                if (elevated > 0) { maxAmount[s] += elevated; jackpots += elevated; }
+                if (elevated > 0) { maxAmount[s] += elevated; dominoes += elevated; }
                 if (boosted > 0) { maxAmount[s] += boosted; explosives += boosted; }
             }
-            var extra = jackpots + explosives;
+            var extra = dominoes + explosives;
             if (extra == 0) return (total, value, "");
             // Each extra spot adds one to the total and 3 to the budget. For example, 4 extra
             // spots give +4 and +12.

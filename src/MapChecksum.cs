@@ -101,8 +101,8 @@ internal static class MapChecksum
         var lp = PhotonNetwork.LocalPlayer;
         // The version property is only written when it is missing or different, so there is no
         // network traffic every second.
-        if (lp != null && (!lp.CustomProperties.TryGetValue(VersionKey, out object myVer) || myVer as string != "1.4.2"))
-            lp.SetCustomProperties(new Hashtable { { VersionKey, "1.4.2" } });
+        if (lp != null && (!lp.CustomProperties.TryGetValue(VersionKey, out object myVer) || myVer as string != Plugin.Version))
+            lp.SetCustomProperties(new Hashtable { { VersionKey, Plugin.Version } });
 
         if (_pendingKey != null)   // non-host: waiting for the host's digest of the same level
         {
@@ -141,7 +141,7 @@ internal static class MapChecksum
                 // Players without the version property are counted as having no mod and are not
                 // asked for a verdict.
                 if (!pl.CustomProperties.TryGetValue(VersionKey, out object vo)) { noMod++; continue; }
-                if (vo as string != "1.4.2") otherVersion.Add($"{pl.NickName} {vo}");
+                if (vo as string != Plugin.Version) otherVersion.Add($"{pl.NickName} {vo}");
                 if (!pl.CustomProperties.TryGetValue(CheckKey, out object cv) || !(cv is string cs)) continue;
                 var cp = cs.Split('|');
                 // Verdicts tagged with an older level key are ignored, so a stale "1" from the

@@ -412,7 +412,7 @@ namespace InterestingLevels
 
         internal static string LevelText()
         {
-            var bits = new System.Collections.Generic.List<string>();
+            var bits = new List<string>();
             if (MapState.Wildcard) bits.Add("WILDCARD: " + Short(MapState.Modifier) + " + " + Short(MapState.Modifier2) + ", with bonus loot");
             else if (MapState.Modifier != Modifier.None) bits.Add(Text(MapState.Modifier));
             if (MapState.Plan != null && MapState.Plan.Shape == Shape.Spiral) bits.Add("SPIRAL: the best loot is in the middle");
@@ -480,12 +480,12 @@ namespace InterestingLevels
             if (total <= 0f) return null;
             bool has1 = Has(lg, list, 1), has2 = Has(lg, list, 2), has3 = Has(lg, list, 3);
             float n1 = r1, n2 = r2, n3 = r3;
-            bool sc = Health.On(Feature.Shortcuts) && MapState.ShortcutAt(x, y);
-            bool de = Health.On(Feature.Shortcuts) && MapState.DetourAt(x, y);
-            RoomTag tag = (Health.On(Feature.SpecialRooms) || sc) ? MapState.TagAt(x, y) : RoomTag.None;
+            bool onShortcut = Health.On(Feature.Shortcuts) && MapState.ShortcutAt(x, y);
+            bool onDetour = Health.On(Feature.Shortcuts) && MapState.DetourAt(x, y);
+            RoomTag tag = (Health.On(Feature.SpecialRooms) || onShortcut) ? MapState.TagAt(x, y) : RoomTag.None;
             // Tags are only honoured when special rooms are healthy or the cell is part of a
             // shortcut, so a failing special-rooms feature stops hazard/quiet weighting too.
-            if (!Health.On(Feature.SpecialRooms) && !sc) tag = RoomTag.None;
+            if (!Health.On(Feature.SpecialRooms) && !onShortcut) tag = RoomTag.None;
             if (tag == RoomTag.Hazard && (has2 || has3))
             {
                 // Hazard rooms go to the hardest tier that has modules: tier 3 if present,
@@ -496,7 +496,7 @@ namespace InterestingLevels
             {
                 n1 = 1f; n2 = 0f; n3 = 0f;
             }
-            else if (de && (has1 || has2))
+            else if (onDetour && (has1 || has2))
             {
                 // Detour rooms lean easy: tier 1 gets at least 60% of the total, tier 2 is kept
                 // only as a fallback when tier 1 is empty, and tier 3 is shut off.
