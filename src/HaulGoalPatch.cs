@@ -15,7 +15,7 @@ namespace InterestingLevels {
 			try {
 				if (!Cfg.Enabled.Value || !SemiFunc.IsMasterClientOrSingleplayer() ||
 					!SemiFunc.RunIsLevel() || SemiFunc.RunIsArena()) return;
-				if ((object?)Acc.HaulGoal == null || (object?)Acc.DollarValueCurrent == null) return;
+				if (Acc.HaulGoal == null || Acc.DollarValueCurrent == null) return;
 				Health.Run(Feature.HaulGoal, () => HaulGoal.Check(__instance));
 			}
 			catch (Exception e) { Plugin.Log.LogWarning($"[HaulGoal] {e.Message}"); }

@@ -112,7 +112,7 @@ namespace InterestingLevels
 
             // Only sizes 0 to 6 have a list. Any other size leaves planMean to the game's pick
             // alone.
-            var list = size >= 0 && size < 7 ? Acc.DirectorValuables(vd, size) : null;
+            var list = size >= 0 && size < LootMath.Sizes ? Acc.DirectorValuables(vd, size) : null;
             double apiece = valuable != null ? FinalAvg(Catalog.Get(valuable)) : 0f;
             double planMean = _gamePick != null ? FinalAvg(Catalog.Get(_gamePick)) : 0f;
             // If the game's pick has no usable catalog value, the mean of its size list stands in.

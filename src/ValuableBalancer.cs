@@ -134,9 +134,9 @@ namespace InterestingLevels
             bool hunt = mod1 == Planning.Modifier.ScavengerHunt || mod2 == Planning.Modifier.ScavengerHunt;
             bool crazy = CrazyGame.Any, themes = ThemedRooms.Active;
             int vaultTotal = 0;
-            var vaultBy = new int[7];
+            var vaultBy = new int[Planning.LootMath.Sizes];
             // Only the first seven sizes are handled, matching the 7-slot arrays used throughout.
-            for (int s = 0; s < volumes.Length && s < 7; s++)
+            for (int s = 0; s < volumes.Length && s < Planning.LootMath.Sizes; s++)
             {
                 var list = volumes[s];
                 // A list with fewer than two spots has nothing to order, but its vault spots still
@@ -206,11 +206,11 @@ namespace InterestingLevels
             var settings = LootSettingsNow();
             int target = Acc.TotalMaxAmount(vd);
             float budget = Acc.TotalMaxValue(vd);
-            var spots = new int[7];
-            var types = new int[7];
-            var mean = new double[7];
+            var spots = new int[Planning.LootMath.Sizes];
+            var types = new int[Planning.LootMath.Sizes];
+            var mean = new double[Planning.LootMath.Sizes];
             float rpgScale = LootBudget.RpgMultiplier;
-            for (int s = 0; s < 7; s++)
+            for (int s = 0; s < Planning.LootMath.Sizes; s++)
             {
                 spots[s] = s < max.Length ? max[s] : 0;
                 types[s] = s < volumes.Length && volumes[s] != null ? volumes[s].Count : 0;
@@ -225,7 +225,7 @@ namespace InterestingLevels
                 if (pool != null && pool.Count > 0 && mean[s] <= 0) mean[s] = AverageValue(new[] { pool }) * rpgScale * 0.001;
             }
             // A chance array with fewer than seven entries is replaced by the defaults.
-            var chance = p.Chance != null && p.Chance.Length >= 7 ? p.Chance : DefaultChance;
+            var chance = p.Chance != null && p.Chance.Length >= Planning.LootMath.Sizes ? p.Chance : DefaultChance;
             var vanilla = Planning.LootMath.VanillaEstimate(spots, chance, mean, types, budget, target, MapState.Seed, 48);
             var asks = new List<Planning.LootAsk>();
             var lg = LevelGenerator.Instance;
@@ -252,10 +252,10 @@ namespace InterestingLevels
             // The plan's room count is used first, then the generator's module amount, then 0.
             int expected = MapState.IsCurrent(lg) && MapState.Plan != null ? MapState.Plan.RoomCount
                 : lg != null && Acc.ModuleAmount != null ? Acc.ModuleAmount(lg) : 0;
-            var result = Planning.LootMath.Amounts(spots, target, budget, vanilla.Item1, vanilla.Item2, vanilla.Item3, mean, asks, settings, expected, goldRush);
+            var result = Planning.LootMath.Amounts(spots, target, budget, vanilla.Count, vanilla.ValueK, vanilla.Share, mean, asks, settings, expected, goldRush);
             // Writing into the routine's own array is what changes how many valuables of each size
             // it requests.
-            for (int s = 0; s < max.Length && s < 7; s++) max[s] = result.Max[s];
+            for (int s = 0; s < max.Length && s < Planning.LootMath.Sizes; s++) max[s] = result.Max[s];
             Acc.TotalMaxAmount(vd) = result.Total;
             Acc.TotalMaxValue(vd) = result.Budget;
             // The source cap in Pick is computed from this, never below 4.
@@ -311,7 +311,7 @@ namespace InterestingLevels
             // The limit is shared, with small spots served first. Example: limit 5, small has 8
             // spots with 5 requested (3 unused), medium has 6 with 2 requested (4 unused) → asks 3
             // and 2.
-            var extra = new int[7];
+            var extra = new int[Planning.LootMath.Sizes];
             int left = most;
             for (int s = 0; s <= 1 && s < volumes.Length; s++)
             {
@@ -324,7 +324,7 @@ namespace InterestingLevels
         /// <summary>Junk-theme extra spots for the small and medium volumes (null if none).</summary>
         private static int[] JunkAsk(List<ValuableVolume>[] volumes, int most)
         {
-            var extra = new int[7];
+            var extra = new int[Planning.LootMath.Sizes];
             int total = 0;
             for (int s = 0; s <= 1 && s < volumes.Length; s++)
             {
@@ -410,10 +410,10 @@ namespace InterestingLevels
             Module mod = volume.Module != null ? volume.Module : volume.GetComponentInParent<Module>();
             double depth = MapState.DepthOf(mod);
             var tag = MapState.TagOf(mod);
-            bool useCache = Cfg.ValuableBalancing.Value;
+            bool balancing = Cfg.ValuableBalancing.Value;
             // With balancing off, a broken or missing pick is replaced by the first usable entry,
             // and nothing else changes.
-            if (!useCache)   // skip broken entries, nothing else changes
+            if (!balancing)   // skip broken entries, nothing else changes
             {
                 if (cur != null && !cur.Broken) return true;
                 var first = list.Find(r => r != null && !Catalog.Get(r).Broken);
@@ -449,7 +449,7 @@ namespace InterestingLevels
         private static void CheckAll(ValuableDirector vd)
         {
             int dropped = 0;
-            for (int s = 0; s < 7; s++)
+            for (int s = 0; s < Planning.LootMath.Sizes; s++)
             {
                 var list = Acc.DirectorValuables(vd, s);
                 if (list == null) continue;

@@ -81,15 +81,15 @@ internal static class VolumeSupply
             var tag = MapState.TagOf(m);
             if (tag == Planning.RoomTag.Vault || tag == Planning.RoomTag.Hidden)
             {
-                bool orchard = tag == Planning.RoomTag.Hidden && MapState.Has(Planning.Modifier.ScavengerHunt) &&
+                bool scavenging = tag == Planning.RoomTag.Hidden && MapState.Has(Planning.Modifier.ScavengerHunt) &&
                                Health.On(Feature.ModifierEffects);
                 // A vault aims at 5 volumes, a hidden room at 3, or 7 while Scavenger Hunt effects
                 // are on; the add arrays list the sizes tried in order.
-                int want = tag == Planning.RoomTag.Vault ? 5 : orchard ? 7 : 3;
+                int want = tag == Planning.RoomTag.Vault ? 5 : scavenging ? 7 : 3;
                 int roomActual = byModule.TryGetValue(m, out var a) ? a : 0;
                 int[] add = tag == Planning.RoomTag.Vault
                     ? new[] { 2, 1, 3, 2, 1 }
-                    : orchard
+                    : scavenging
                         ? new[] { 0, 0, 1, 0, 0, 1, 0 }
                         : new[] { 0, 1, 0 };
                 // Each size entry gets one attempt; a failed or unusable size is skipped rather

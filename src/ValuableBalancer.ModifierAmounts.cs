@@ -44,9 +44,9 @@ namespace InterestingLevels
                         // Tiny spots are filled first, up to the tiny size's spare count, and the
                         // rest go to small. Index 1 is read without a length check, so this
                         // assumes at least two sizes.
-                        int toSmall = Mathf.Min(extra, volumes[0] != null ? Mathf.Max(0, volumes[0].Count - maxAmount[0]) : 0);
-                        maxAmount[0] += toSmall;
-                        maxAmount[1] += extra - toSmall;
+                        int toTiny = Mathf.Min(extra, volumes[0] != null ? Mathf.Max(0, volumes[0].Count - maxAmount[0]) : 0);
+                        maxAmount[0] += toTiny;
+                        maxAmount[1] += extra - toTiny;
                         float avg = AverageValue(new List<PrefabRef>[] { valuables[0], valuables.Length > 1 ? valuables[1] : null });
                         return (total + extra, value + extra * avg * 0.001f, string.Format(" scavenger +{0} tiny", extra));
                     }
