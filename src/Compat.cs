@@ -25,7 +25,7 @@ internal static class Compat
 		if (tileGeneration is not null) Collect(AccessTools.EnumeratorMoveNext(tileGeneration), owners);
 		// This mod's own Harmony id is dropped so that only other mods count; any other owner
 		// makes this return true.
-		owners.Remove("interestinglevels.repo");
+		owners.Remove(Plugin.Guid);
 		if (owners.Count > 0)
 			Plugin.Log.LogInfo("[compat] other mods also patch the tile layout (the game's layout is kept unless you turn off " +
 				"\"Stand down for other layout mods\"): " + string.Join(", ", owners));

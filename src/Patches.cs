@@ -30,13 +30,13 @@ internal static class HaulGoal
         LevelGenerator lg = LevelGenerator.Instance;
         Vector3 origin = lg != null && lg.LevelPathTruck != null ? lg.LevelPathTruck.transform.position : Vector3.zero;
         bool haveOrigin = false;
-        Vector3 goal = origin;
+        Vector3 start = origin;
         // The truck's position is snapped to the navigation mesh within 4 units; if no point is
         // found, path checks are skipped for the whole scan.
         if (lg != null && lg.LevelPathTruck != null && NavMesh.SamplePosition(origin, out NavMeshHit hit, 4f, NavMesh.AllAreas))
         {
             haveOrigin = true;
-            goal = hit.position;
+            start = hit.position;
         }
 
         Stopwatch sw = Stopwatch.StartNew();
@@ -62,7 +62,7 @@ internal static class HaulGoal
                 timedOut++;
                 continue;
             }
-            if (Validation.Reachable(goal, valuable.transform.position, path))
+            if (Validation.Reachable(start, valuable.transform.position, path))
                 reachable += dollars;
             else
                 outOfReach++;

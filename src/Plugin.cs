@@ -49,7 +49,7 @@ public sealed class Plugin : BaseUnityPlugin
             }
         }
 
-        // Optional map checksum watcher (NetWatcher.cs).
+        // Optional map checksum watcher (MapChecksum.cs).
         try { NetWatcher.Create(); }
         catch (System.Exception e) { Log.LogInfo($"[startup] map checksum watcher not started: {e.Message}"); }
 

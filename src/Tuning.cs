@@ -42,7 +42,7 @@ internal static class Tuning
         public bool Completed;
         public float StartedAt;
 
-        // Tier 1: the valuable budget
+        // The valuable budget
         public double VanillaCount, VanillaValueK, BudgetK, VanillaBudgetK;
         public double Raised, Lowered;
         public int VanillaLimit, Cap, Floor, FloorKept;
@@ -281,7 +281,7 @@ internal static class Tuning
         sb.Append("\"valuables\":").Append(r.Count).Append(',');
         sb.Append("\"valueTotal\":").Append(Math.Round(r.Total).ToString(C)).Append(',');
         sb.Append("\"valueAverage\":").Append(Math.Round(r.Average).ToString(C)).Append(',');
-        // Tier 1 - the valuable budget. How far off the granter is, and what it did.
+        // The valuable budget: how far off the granter is, and what it did.
         sb.Append("\"vanillaValuables\":").Append(Math.Round(r.VanillaCount, 1).ToString(C)).Append(',');
         // K values are in thousands; 12.345 is written as 12345.
         sb.Append("\"vanillaValue\":").Append(Math.Round(r.VanillaValueK * 1000).ToString(C)).Append(',');

@@ -165,7 +165,7 @@ namespace InterestingLevels
                             if (info == null) continue;
                             // This mod's own Harmony id is excluded, so its own HaulGoalSet patch
                             // never counts as a rival goal mod.
-                            string? own = info.Owners.FirstOrDefault(o => o != "interestinglevels.repo" && o.ToLowerInvariant().Contains("goal"));
+                            string? own = info.Owners.FirstOrDefault(o => o != Plugin.Guid && o.ToLowerInvariant().Contains("goal"));
                             if (own != null) { found = own; break; }
                         }
                     }
@@ -367,7 +367,7 @@ namespace InterestingLevels
             if (plan == null || plan.Themes.Count == 0) return;
             var byCell = new Dictionary<Cell, Module>();
             foreach (var m in UnityEngine.Object.FindObjectsByType<Module>(FindObjectsSortMode.None))
-                if (m != null && MapState.ModuleCell(m, out int ix, out int iz)) byCell[new Cell(ix, iz)] = m;
+                if (m != null && MapState.ModuleCell(m, out int x, out int y)) byCell[new Cell(x, y)] = m;
             // What each room already spawns, by size, and what the preset list offers.
             var placed = new Dictionary<Module, int[]>();
             foreach (var vv in UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None))
@@ -378,12 +378,12 @@ namespace InterestingLevels
                 if (m == null || s < 0) continue;
                 // The count arrays have seven slots, one per size index. Volumes whose size index
                 // is below 0 were skipped above.
-                if (!placed.TryGetValue(m, out var counts)) placed[m] = counts = new int[7];
+                if (!placed.TryGetValue(m, out var counts)) placed[m] = counts = new int[LootMath.Sizes];
                 counts[s]++;
             }
-            var preset = new int[7];
+            var preset = new int[LootMath.Sizes];
             foreach (var preList in Acc.Presets(level))
-                for (int s = 0; s < 7; s++)
+                for (int s = 0; s < LootMath.Sizes; s++)
                 {
                     var list = Acc.PresetList(preList, s);
                     if (list == null) continue;
@@ -404,13 +404,13 @@ namespace InterestingLevels
                     // One theme per room, and a room badly built for the theme is left to
                     // another theme (or to plain spawning).
                     placed.TryGetValue(m, out var have);
-                    foreach (var order in Order(slot.Theme))
+                    foreach (var theme in Order(slot.Theme))
                     {
                         // Each theme is used at most once per level. A room that does not suit the
                         // planned theme can take another theme that is still unused.
-                        if (used.Contains(order) || !Suits(order, have, preset)) continue;
-                        Rooms[m] = order; used.Add(order); room = true;
-                        Log.Add(Label(order) + " at " + cell + (order == slot.Theme ? "" : " (planned " + Label(slot.Theme) + ", room didn't suit it)"));
+                        if (used.Contains(theme) || !Suits(theme, have, preset)) continue;
+                        Rooms[m] = theme; used.Add(theme); room = true;
+                        Log.Add(Label(theme) + " at " + cell + (theme == slot.Theme ? "" : " (planned " + Label(slot.Theme) + ", room didn't suit it)"));
                         break;
                     }
                     if (room) break;
@@ -431,12 +431,12 @@ namespace InterestingLevels
         /// <summary>Enough suitable valuables to be worth it here, counting spawn volumes that would be added.</summary>
         private static bool Suits(LootTheme theme, int[]? have, int[] preset)
         {
-            have ??= new int[7];
+            have ??= new int[LootMath.Sizes];
             // With spawn volumes being added, fewer existing on-theme spots are needed. For
             // example, a fragile gallery needs 2 spots instead of 3.
             bool withVolumes = Cfg.AddSpawnVolumes.Value && Health.On(Feature.SpawnSpots);
             int present = 0, possible = 0;
-            for (int s = 0; s < 7; s++)
+            for (int s = 0; s < LootMath.Sizes; s++)
                 if (OnTheme(theme, s) && preset[s] > 0)
                 { possible++; present += have[s]; }
             // If the preset list offers no size that fits the theme, the room never suits it,
